@@ -1,0 +1,90 @@
+// Stand-in for the Unity engine's Input: keys that the host or a test presses for one frame
+// (with modifiers held), the mouse position, buttons and scroll wheel.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static partial class Input
+    {
+        private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> releaseAtEnd = new HashSet<KeyCode>();
+
+        public static Vector3 mousePosition { get; set; }
+        public static Vector2 mouseScrollDelta { get; set; }
+        public static bool anyKeyDown => down.Count > 0;
+        public static bool anyKey => held.Count > 0;
+        public static string inputString { get; set; } = "";
+
+        internal static void Reset() { down.Clear(); held.Clear(); up.Clear(); releaseAtEnd.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
+
+        /// <summary>Not a Unity API: the key goes down this frame and up at its end; the modifiers are held with it.</summary>
+        public static void Press(KeyCode key, params KeyCode[] modifiers)
+        {
+            foreach (KeyCode m in modifiers) { held.Add(m); releaseAtEnd.Add(m); }
+            down.Add(key); held.Add(key); releaseAtEnd.Add(key);
+        }
+        /// <summary>Not a Unity API: a key or mouse button held down until Release.</summary>
+        public static void Hold(KeyCode key) { if (held.Add(key)) down.Add(key); }
+        public static void Release(KeyCode key) { if (held.Remove(key)) up.Add(key); }
+
+        internal static void EndFrame()
+        {
+            down.Clear(); up.Clear();
+            foreach (KeyCode k in releaseAtEnd) if (held.Remove(k)) up.Add(k);
+            releaseAtEnd.Clear();
+            mouseScrollDelta = Vector2.zero;
+            inputString = "";
+        }
+
+        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+        public static bool GetKey(KeyCode key) => held.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
+        public static bool GetKeyDown(string name) => GetKeyDown(KeyCodeOf(name));
+        public static bool GetKey(string name) => GetKey(KeyCodeOf(name));
+        public static bool GetKeyUp(string name) => GetKeyUp(KeyCodeOf(name));
+        public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
+        public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
+        public static float GetAxis(string axis) => axis == "Mouse ScrollWheel" ? mouseScrollDelta.y * 0.1f : 0f;
+        public static float GetAxisRaw(string axis) => GetAxis(axis);
+
+        private static KeyCode KeyCodeOf(string name)
+        {
+            switch (name.ToLowerInvariant())
+            {
+                case "left shift": return KeyCode.LeftShift;
+                case "right shift": return KeyCode.RightShift;
+                case "left ctrl": return KeyCode.LeftControl;
+                case "right ctrl": return KeyCode.RightControl;
+                case "left alt": return KeyCode.LeftAlt;
+                case "right alt": return KeyCode.RightAlt;
+                case "space": return KeyCode.Space;
+                case "return": case "enter": return KeyCode.Return;
+                case "escape": return KeyCode.Escape;
+                default: return System.Enum.TryParse(name, true, out KeyCode k) ? k : KeyCode.None;
+            }
+        }
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39,
+        LeftParen = 40, RightParen = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
+        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
+        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        KeypadPeriod = 266, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
+        Numlock = 300, CapsLock, ScrollLock, RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        RightCommand = 309, RightApple = 309, LeftCommand = 310, LeftApple = 310, LeftWindows = 311, RightWindows = 312,
+        AltGr = 313, Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+    }
+}
