@@ -44,12 +44,19 @@ namespace Host
             commands["wait"] = (a, o) => Engine.Run(float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture));
             commands["show"] = (a, o) => Show(o);
             commands["quit"] = (a, o) => { if (!Quit) { Quit = true; Engine.Quit(); } };
-            AddCommands();
+            AddGameCommands();
+            AddSpeakerCommands();
         }
 
-        partial void AddCommands();
-        partial void BeforeLoad();
-        partial void ShowMore(StringBuilder o);
+        // Each later part's game actions live in a file of their own (GameHost.*.cs).
+        partial void AddGameCommands();
+        partial void AddSpeakerCommands();
+        partial void BeforeLoadGame();
+        partial void ShowGame(StringBuilder o);
+        partial void ShowSpeaker(StringBuilder o);
+
+        /// <summary>The local player hosts a room (else the game runs offline).</summary>
+        public bool HostRoom { get; set; }
 
         /// <summary>Adds a typed command (game actions of the later parts).</summary>
         public void AddCommand(string name, Action<string[], StringBuilder> run) => commands[name] = run;
@@ -67,7 +74,7 @@ namespace Host
             Application.persistentDataPath = Path.Combine(GameDir, "persistent");
             LayOut();
             Chainloader.PluginInfos.Clear();
-            BeforeLoad();
+            BeforeLoadGame();
             LoadPlugins();
             return this;
         }
@@ -195,7 +202,8 @@ namespace Host
                 var roots = s.GetRootGameObjects().Where(g => g.activeInHierarchy).Select(g => g.name).ToArray();
                 if (roots.Length > 0) o.AppendLine($"objects in {(s.name == "" ? "(no scene)" : s.name)}: {string.Join(", ", roots)}");
             }
-            ShowMore(o);
+            ShowGame(o);
+            ShowSpeaker(o);
         }
 
         public static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;

@@ -1,11 +1,11 @@
-// Starts the host example: `dotnet run --project host -- [--game DIR] [--parts A,B]`, then reads
+// Starts the host example: `dotnet run --project host -- [--game DIR] [--parts A,B] [--room]`, then reads
 // typed commands, one a line, from standard input (see README.md).
 using System;
 using System.Linq;
 
 namespace Host
 {
-    public static partial class Program
+    public static class Program
     {
         public static int Main(string[] args)
         {
@@ -16,8 +16,7 @@ namespace Host
                 if (args[i] == "--game") gameDir = args[++i];
                 else if (args[i] == "--parts") parts = args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries);
             }
-            var host = new GameHost(gameDir, parts) { Echo = true };
-            Configure(host, args);
+            var host = new GameHost(gameDir, parts) { Echo = true, HostRoom = args.Contains("--room") };
             host.Start();
             string line;
             while (!host.Quit && (line = Console.ReadLine()) != null)
@@ -28,7 +27,5 @@ namespace Host
             if (!host.Quit) host.Execute("quit");
             return 0;
         }
-
-        static partial void Configure(GameHost host, string[] args);
     }
 }
