@@ -723,6 +723,18 @@ namespace PEAK_Checkpoint_Save
                             data = null;
                         }
 
+                        if (configOnetimeLoad.Value && PhotonNetwork.OfflineMode)
+                        {
+                            try
+                            {
+                                File.Delete(file!);
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.LogError($"[Checkpoint_Save] Error while deleting save files: {ex}");
+                            }
+                        }
+
                         if (configInventory.Value && data != null)
                         {
                             LoadPlayerInventory(data, player, ch, view);
@@ -1939,18 +1951,6 @@ namespace PEAK_Checkpoint_Save
 
                 StartCoroutine(JumpToMapSegment(data!));
                 StartCoroutine(LoadInventoryDelayed());
-
-                if (configOnetimeLoad.Value)
-                {
-                    try
-                    {
-                        File.Delete(file);
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.LogError($"[Checkpoint_Save] Error while deleting save files: {ex}");
-                    }
-                }
 
                 ShowMessage("Save game loaded!", Color.cyan, 4f);
                 RecentlyLoaded = Time.time + 15f;
