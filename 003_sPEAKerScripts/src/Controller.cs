@@ -441,7 +441,7 @@ namespace sPEAKer.Scripts
     }
     else
     {
-      Netcode.Instance.SendRequestShuffleToggle();
+      Netcode.Instance.SendRequestShuffleQueue();
     }
   }
 

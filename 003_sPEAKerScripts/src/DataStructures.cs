@@ -23,11 +23,6 @@ namespace sPEAKer.Scripts {
     }
 
     [Serializable]
-    public class ytTrackMetadata {
-        public string title;
-    }
-    
-    [Serializable]
     public class ytQueueWrapper {
         /// <summary>
         /// Array wrapper so a whole queue can be serialized as one object.

@@ -281,7 +281,7 @@ namespace sPEAKer.Scripts
         }
         // ========== MASTER CLIENT PHOTON MESSAGES ========== //
 
-        public override void OnPlayerEnteredRoom(Player newPlayer)
+        public override void OnPlayerEnteredRoom(Photon.Realtime.Player newPlayer)
         {
             // Only the Master Client should try to send sync data.
             if (!PhotonNetwork.IsMasterClient) return;

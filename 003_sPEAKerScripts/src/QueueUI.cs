@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using pritara.peaktimemixtape;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;

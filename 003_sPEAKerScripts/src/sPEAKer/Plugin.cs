@@ -61,6 +61,7 @@ namespace sPEAKer
       AudioMaster.EnsureInitialized();
       Netcode.EnsureInitialized();
       TheObserver.EnsureInitialized();
+      DontDestroyOnLoad(new GameObject("sPEAKerQueueUI").AddComponent<QueueUI>().gameObject);
 
         Log("Leveling is not installed, milestone support disabled.", "warning");
         MilestonesEnabled = false;
@@ -610,7 +611,7 @@ namespace sPEAKer
     {
       // The spawn waits 5 seconds so characters exist before the host's position is used.
       yield return new WaitForSeconds(5.0f);
-      Player masterClient = PhotonNetwork.MasterClient;
+      Photon.Realtime.Player masterClient = PhotonNetwork.MasterClient;
       foreach (var character in Character.AllCharacters)
       {
         // Only the master client's character is used as the anchor. Null characters fail the

@@ -1,0 +1,224 @@
+// 003_sPEAKerScripts through the host: its own classes (sPEAKerUI, MilestoneTracker, AirportEditor,
+// DroneBehaviour, ytModuleCompatibility) in the jobs that rest on them, on the music in SpeakerMusic/.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Host;
+using Peak.UI;
+using sPEAKer.Scripts;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+public class SpeakerTests
+{
+    private static readonly string[] Parts = { "PEAKLib.Core", "003_sPEAKerScripts" };
+    private static string TestDir([CallerFilePath] string here = "") => Path.GetDirectoryName(here);
+    private static string MusicDir() => Path.Combine(TestDir(), "SpeakerMusic");
+
+    // The part's statics as a new game process has them, taken before any start.
+    private static readonly Dictionary<FieldInfo, object> initialStatics = typeof(AudioMaster).Assembly.GetTypes()
+        .Where(t => !t.ContainsGenericParameters)
+        .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+        .Where(f => !f.IsLiteral).ToDictionary(f => f, f => f.GetValue(null));
+
+    /// <summary>A new game process: the part's statics are back as they were at its start.</summary>
+    private static void ResetStatics()
+    {
+        foreach (var (f, value) in initialStatics)
+        {
+            object now = f.GetValue(null);
+            if (value == null || value is string || value.GetType().IsValueType || value is UnityEngine.Object) { if (!f.IsInitOnly) f.SetValue(null, value); }
+            else if (!f.IsInitOnly) f.SetValue(null, Activator.CreateInstance(value.GetType(), true));
+            else now.GetType().GetMethod("Clear", Type.EmptyTypes)?.Invoke(now, null);
+        }
+        typeof(MilestoneTracker).GetField("_unlocked", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(MilestoneTracker.Instance, new HashSet<string>());
+    }
+
+    private static GameHost Start(string gameDir = null, bool room = false, string extraConfig = "", bool downloader = false)
+    {
+        ResetStatics();
+        gameDir = gameDir ?? TestHost.NewGameDir();
+        string config = Path.Combine(gameDir, "BepInEx", "config", "pritara.sPEAKer.cfg");
+        Directory.CreateDirectory(Path.GetDirectoryName(config));
+        if (!File.Exists(config)) File.WriteAllText(config, $"[Audio Loading]\nExternalAudioFolderPath = {MusicDir()}\n{extraConfig}");
+        File.WriteAllText(Path.Combine(gameDir, "BepInEx", "config", "pritara.ytModule.cfg"), $"[Library]\nVideoFolder = {Path.Combine(TestDir(), "SpeakerVideos")}\n");
+        var host = new GameHost(gameDir, downloader ? Parts.Append("YouTubeDownloader").ToArray() : Parts) { HostRoom = room }.Start();
+        RunUntil(() => AudioMaster.IsInitialized, "the music to load");
+        return host;
+    }
+
+    /// <summary>Frames run until the condition holds; the part's loading also waits on real time.</summary>
+    private static void RunUntil(Func<bool> condition, string what)
+    {
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < until, "timed out waiting for " + what);
+            Engine.Frame();
+        }
+    }
+
+    private static Controller AtAirport(GameHost host)
+    {
+        host.Execute("scene Airport");
+        RunUntil(() => TheObserver.Instance.GetControllerInstance() != null && TheObserver.Instance.DoessPEAKerExist(), "the airport speaker");
+        return TheObserver.Instance.GetControllerInstance();
+    }
+
+    private static string Hud(string element) =>
+        UnityEngine.Object.FindObjectsOfType<TMP_Text>().FirstOrDefault(t => t.name == element && t.transform.parent?.name == "sPEAKerUICanvas")?.text;
+
+    private static void Use(Controller c, bool primary)
+    {
+        if (primary) c.item.isUsingPrimary = true; else c.item.isUsingSecondary = true;
+        Engine.Frame();
+        c.item.isUsingPrimary = c.item.isUsingSecondary = false;
+        Engine.Frame();
+    }
+
+    [Fact]
+    public void Loading_ShowsItsPhases_LoadsEachSongWithItsTrueLength_AndASecondStartReusesTheHashes()
+    {
+        string dir = TestHost.NewGameDir();
+        GameHost host = Start(dir);
+        Assert.True(host.Logged("[sPEAKerUI] Loading phase: Loading Test Tape..."));
+        Assert.True(host.Logged("[sPEAKerUI] sPEAKer ready: 5 songs"));
+        var lengths = AudioMaster.LoadedAudioClips.ToDictionary(c => c.name, c => c.length);
+        Assert.Equal(3f, lengths["beat"], 2);
+        Assert.InRange(lengths["tone"], 4f, 4.1f); // the MP3 encoder pads its last frame
+        Assert.Equal(2f, lengths["hum"], 2);
+        Assert.Equal(5f, lengths["ride"], 2);
+        Assert.Equal("Test Tape", AudioMaster.GetMixtapeForSongIndex(AudioMaster.SongHashToIndex[AudioMaster.IndexToSongHash.First(p => AudioMaster.LoadedAudioClips[p.Key].name == "ride").Value]).Name);
+        // The part's data folder is beside its assembly (here the test's build of it).
+        Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(typeof(AudioMaster).Assembly.Location), "data", "file_hashes.json")));
+        host.Execute("wait 3.5");
+        Assert.Null(Hud("Loading"));            // the indicator goes a few seconds after loading
+        host.Execute("quit");
+
+        host = Start(dir);
+        Assert.True(host.Logged("[Cache] Stats: 4 hits, 0 misses."));
+    }
+
+    [Fact]
+    public void Playing_ToastsTheSong_ShowsItsAdvancingTime_AndTheMixtapeAuthor()
+    {
+        GameHost host = Start();
+        Controller speaker = AtAirport(host);
+        Use(speaker, true);                      // turn on: the turn-on sound, then paused
+        host.Execute("wait 1.2");
+        Assert.Equal("PLAY", speaker.item.UIData.mainInteractPrompt);
+        Use(speaker, true);                      // play the first song
+        Assert.Equal("beat", Hud("Toast"));
+        Assert.Null(Hud("AuthorInfo"));
+        host.Execute("wait 2.1");
+        Assert.Equal("0:02 / 0:03", Hud("Duration"));
+        for (int i = 0; i < 3; i++) Use(speaker, false);
+        Assert.Equal("Test Tape - ride", Hud("Toast"));
+        Assert.Equal("Mixtape by The Testers", Hud("AuthorInfo"));
+        Assert.Equal("0:00 / 0:05", Hud("Duration"));
+        host.Execute("wait 3.2");
+        Assert.Null(Hud("Toast"));               // a toast lasts a few seconds
+        Assert.Equal("0:03 / 0:05", Hud("Duration"));
+    }
+
+    [Fact]
+    public void PauseMenuSlider_SetsTheLocalVolumeOnly_AndRecordsItsMilestoneOnce()
+    {
+        GameHost host = Start();
+        AtAirport(host);
+        GUIManager.instance.pauseMenu.SetActive(true);
+        Engine.Frame();
+        AudioLevelSlider row = UnityEngine.Object.FindObjectsOfType<AudioLevelSlider>().Single(r => r.playerName.text == "sPEAKer");
+        Assert.Equal("100%", row.percent.text);
+        row.slider.value = 0.25f;
+        row.slider.value = 0.75f;
+        Assert.Equal(0.75f, AudioMaster.LocalVolumeMultiplier);
+        Assert.Equal(0.35f, AudioMaster.NetworkVolume);
+        Assert.Equal(0.35f * 0.75f, AudioMaster.MixtapeAudioSource.volume, 4);
+        Assert.Equal(1, host.Log.Count(l => l.Contains("Milestone unlocked: MyWay")));
+    }
+
+    [Fact]
+    public void Airport_GetsVisualizersOnItsScreens_ThatFollowThePlayingSource()
+    {
+        GameHost host = Start();
+        Controller speaker = AtAirport(host);
+        AudioVisualizer[] visualizers = UnityEngine.Object.FindObjectsOfType<AudioVisualizer>();
+        Assert.Equal(new[] { "sPEAKerScreen_Gate", "sPEAKerScreen_Lounge" }, visualizers.Select(v => v.name).OrderBy(n => n));
+        var screen = (RenderTexture)visualizers[0].GetComponent<Renderer>().material.mainTexture;
+        host.Execute("wait 1");
+        Assert.Equal(0, screen.DrawCount);      // nothing plays: nothing is drawn
+        Netcode.Instance.BroadcastStartPlayback(0);
+        host.Execute("wait 1");
+        Assert.InRange(screen.DrawCount, 50, 70);
+    }
+
+    [Fact]
+    public void Airport_WithRenderVisualizersOff_GetsNoVisualizers()
+    {
+        GameHost host = Start(extraConfig: "[Playback]\nRenderVisualizers = false\n");
+        AtAirport(host);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<AudioVisualizer>());
+    }
+
+    [Fact]
+    public void DroneToggle_Floats_PairsWithThePlayerInRange_Orbits_AndLandsAgain()
+    {
+        GameHost host = Start();
+        Controller speaker = AtAirport(host);
+        host.Execute("warp -6 1 84");
+        host.Execute("key P");
+        host.Execute("wait 0.5");
+        DroneBehaviour drone = speaker.droneBehaviour;
+        Assert.True(drone.IsFloating);
+        Assert.True(speaker.transform.Find("SearchRadiusIndicator").gameObject.activeSelf);
+        host.Execute("wait 3");
+        Assert.Same(Character.localCharacter, drone.FollowTarget);
+        Assert.True(host.Logged("Pairing with Player"));
+        float distance = Vector3.Distance(speaker.transform.position, Character.localCharacter.Center + Vector3.up * DroneBehaviour.HoverHeight);
+        Assert.InRange(distance, 1.5f, 2.5f);    // on its orbit around the player
+        host.Execute("key O");
+        Assert.Contains(host.Log, l => l.Contains("[DroneBehaviour] Dancing: "));
+        host.Execute("key P");
+        Assert.False(drone.IsFloating);
+        Assert.True(drone.DroneRigidbody.useGravity);
+    }
+
+    [Fact]
+    public void YouTubeKey_WithoutTheDownloaderPlugin_SaysTheRadioIsNotAvailable()
+    {
+        GameHost host = Start();
+        Assert.False(ytModuleCompatibility.enabled);
+        Assert.Null(ytModuleCompatibility.GetAPI());
+        host.Execute("key Y");
+        Assert.Equal("YouTube Radio is not available", Hud("Toast"));
+        Assert.False(AudioMaster.IsYouTubeMode);
+    }
+
+    [Fact]
+    public void YouTubeKey_WithTheDownloader_EntersRadioMode_WhereAVideoUrlPlaysThatVideoAndQueuesItsRelatedOnes()
+    {
+        GameHost host = Start(downloader: true);
+        Assert.True(ytModuleCompatibility.enabled && ytModuleCompatibility.IsModuleReady());
+        Controller speaker = AtAirport(host);
+        host.Execute("pickup");
+        host.Execute("key Y");
+        host.Execute("wait 0.1");
+        Assert.True(AudioMaster.IsYouTubeMode);
+        Assert.Equal("START RADIO", speaker.item.UIData.mainInteractPrompt);
+        host.Run("use primary", "wait 0.5", "type https://www.youtube.com/watch?v=vidAlpha001", "key Return");
+        RunUntil(() => YouTubePlayer.Instance.CurrentPlaybackState == PlaybackState.Playing, "the video to play");
+        Assert.Equal("Alpha Song", Hud("Toast"));
+        Assert.Equal(2f, AudioMaster.YouTubeAudioSource.clip.length, 2);
+        Assert.Equal(new[] { "vidBravo002", "vidCharl003" }, YouTubePlayer.Instance.songQueue.Select(t => t.url.Split('=')[1]));
+        Assert.Contains("Alpha Band", File.ReadAllText(Path.Combine(Path.GetTempPath(), "sPEAKerYT", "Cache", "speaker_yt_vidAlpha001.json")));
+        host.Execute("key Y ctrl");
+        Assert.False(AudioMaster.IsYouTubeMode);
+        Assert.Equal("TURN ON", speaker.item.UIData.mainInteractPrompt);
+    }
+}
