@@ -14,73 +14,10 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
+using static SpeakerHost;
+
 public class SpeakerTests
 {
-    private static readonly string[] Parts = { "PEAKLib.Core", "003_sPEAKerScripts" };
-    private static string TestDir([CallerFilePath] string here = "") => Path.GetDirectoryName(here);
-    private static string MusicDir() => Path.Combine(TestDir(), "SpeakerMusic");
-
-    // The part's statics as a new game process has them, taken before any start.
-    private static readonly Dictionary<FieldInfo, object> initialStatics = typeof(AudioMaster).Assembly.GetTypes()
-        .Where(t => !t.ContainsGenericParameters)
-        .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-        .Where(f => !f.IsLiteral).ToDictionary(f => f, f => f.GetValue(null));
-
-    /// <summary>A new game process: the part's statics are back as they were at its start.</summary>
-    private static void ResetStatics()
-    {
-        foreach (var (f, value) in initialStatics)
-        {
-            object now = f.GetValue(null);
-            if (value == null || value is string || value.GetType().IsValueType || value is UnityEngine.Object) { if (!f.IsInitOnly) f.SetValue(null, value); }
-            else if (!f.IsInitOnly) f.SetValue(null, Activator.CreateInstance(value.GetType(), true));
-            else now.GetType().GetMethod("Clear", Type.EmptyTypes)?.Invoke(now, null);
-        }
-        typeof(MilestoneTracker).GetField("_unlocked", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(MilestoneTracker.Instance, new HashSet<string>());
-    }
-
-    private static GameHost Start(string gameDir = null, bool room = false, string extraConfig = "", bool downloader = false)
-    {
-        ResetStatics();
-        gameDir = gameDir ?? TestHost.NewGameDir();
-        string config = Path.Combine(gameDir, "BepInEx", "config", "pritara.sPEAKer.cfg");
-        Directory.CreateDirectory(Path.GetDirectoryName(config));
-        if (!File.Exists(config)) File.WriteAllText(config, $"[Audio Loading]\nExternalAudioFolderPath = {MusicDir()}\n{extraConfig}");
-        File.WriteAllText(Path.Combine(gameDir, "BepInEx", "config", "pritara.ytModule.cfg"), $"[Library]\nVideoFolder = {Path.Combine(TestDir(), "SpeakerVideos")}\n");
-        var host = new GameHost(gameDir, downloader ? Parts.Append("YouTubeDownloader").ToArray() : Parts) { HostRoom = room }.Start();
-        RunUntil(() => AudioMaster.IsInitialized, "the music to load");
-        return host;
-    }
-
-    /// <summary>Frames run until the condition holds; the part's loading also waits on real time.</summary>
-    private static void RunUntil(Func<bool> condition, string what)
-    {
-        var until = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < until, "timed out waiting for " + what);
-            Engine.Frame();
-        }
-    }
-
-    private static Controller AtAirport(GameHost host)
-    {
-        host.Execute("scene Airport");
-        RunUntil(() => TheObserver.Instance.GetControllerInstance() != null && TheObserver.Instance.DoessPEAKerExist(), "the airport speaker");
-        return TheObserver.Instance.GetControllerInstance();
-    }
-
-    private static string Hud(string element) =>
-        UnityEngine.Object.FindObjectsOfType<TMP_Text>().FirstOrDefault(t => t.name == element && t.transform.parent?.name == "sPEAKerUICanvas")?.text;
-
-    private static void Use(Controller c, bool primary)
-    {
-        if (primary) c.item.isUsingPrimary = true; else c.item.isUsingSecondary = true;
-        Engine.Frame();
-        c.item.isUsingPrimary = c.item.isUsingSecondary = false;
-        Engine.Frame();
-    }
-
     [Fact]
     public void Loading_ShowsItsPhases_LoadsEachSongWithItsTrueLength_AndASecondStartReusesTheHashes()
     {
