@@ -58,7 +58,9 @@ namespace Host
             });
             AddCommand("warp", (a, o) =>
             {
-                LocalCharacter().photonView.RPC("WarpPlayerRPC", RpcTarget.All, new Vector3(F(a[1]), F(a[2]), F(a[3])), false);
+                // With a name, that player's character is warped (as its owner's client does it).
+                Character ch = a.Length > 4 ? Character.AllCharacters.FirstOrDefault(c => c.characterName == a[4]) ?? throw new InvalidOperationException($"no character of {a[4]}") : LocalCharacter();
+                ch.photonView.RPC("WarpPlayerRPC", RpcTarget.All, new Vector3(F(a[1]), F(a[2]), F(a[3])), false);
                 Engine.Frame();
             });
             AddCommand("segment", (a, o) => { MapHandler.JumpToSegment((Segment)Enum.Parse(typeof(Segment), a[1])); Engine.Frame(); });
@@ -84,6 +86,18 @@ namespace Host
             {
                 // The item leaves the slot and lies in the world by the character, a network object of the dropper.
                 Character ch = LocalCharacter();
+                if (a.Length == 1)
+                {
+                    // No slot: the item in hand is put on the ground in front of the character.
+                    Item held = HeldItem();
+                    held.transform.SetParent(null, true);
+                    held.transform.position = ch.transform.position + new Vector3(0f, 0f, 1f);
+                    held.itemState = ItemState.Ground;
+                    held.holderCharacter = null;
+                    o.AppendLine($"{held.name} put down at {held.transform.position}");
+                    Engine.Frame();
+                    return;
+                }
                 ItemSlot slot = SlotOf(ch.player, a[1]);
                 if (slot == null || slot.IsEmpty()) throw new InvalidOperationException($"slot {a[1]} is empty");
                 Item dropped = UnityEngine.Object.Instantiate(slot.prefab, ch.transform.position + new Vector3(0f, 0f, 1f), Quaternion.identity);
@@ -108,6 +122,19 @@ namespace Host
                 if (UnityEngine.Object.FindObjectOfType<Player>() != null) GameScenes.SpawnPlayer(p);
                 o.AppendLine($"{p} joined the room");
                 Engine.Frame();
+            });
+            // A joined player's own input (e.g. `as Bob key P`): the command runs as their client runs it
+            // (they are the local player, their character the local one); what it sends here arrives after.
+            AddCommand("as", (a, o) =>
+            {
+                Photon.Realtime.Player p = PhotonNetwork.PlayerListOthers.FirstOrDefault(x => x.NickName == a[1]) ?? throw new InvalidOperationException($"{a[1]} has not joined");
+                Character me = Character.localCharacter;
+                PhotonNetwork.RunAsRemote(p, () =>
+                {
+                    Character.localCharacter = Character.AllCharacters.FirstOrDefault(c => c.photonView.OwnerActorNr == p.ActorNumber);
+                    try { o.Append(Execute(string.Join(" ", a.Skip(2)))); }
+                    finally { Character.localCharacter = me; }
+                });
             });
         }
 

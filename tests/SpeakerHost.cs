@@ -41,6 +41,7 @@ internal static class SpeakerHost
 
     internal static GameHost Start(string gameDir = null, bool room = false, string extraConfig = "", bool downloader = false)
     {
+        Engine.Reset();                          // the last game's objects go (OnDisable, OnDestroy) before its statics do
         ResetStatics();
         gameDir = gameDir ?? TestHost.NewGameDir();
         string config = Path.Combine(gameDir, "BepInEx", "config", "pritara.sPEAKer.cfg");

@@ -1,5 +1,6 @@
-// 003_sPEAKerScripts through the host: its own classes (sPEAKerUI, MilestoneTracker, AirportEditor,
-// DroneBehaviour, ytModuleCompatibility) in the jobs that rest on them, on the music in SpeakerMusic/.
+// 003_sPEAKerScripts through the host: its own classes (sPEAKerUI, MilestoneTracker, AirportEditor)
+// in the jobs that rest on them, on the music in SpeakerMusic/ (DroneBehaviour's are in
+// SpeakerDroneTests.cs, ytModuleCompatibility's in SpeakerYouTubeTests.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -101,61 +102,5 @@ public class SpeakerTests
         GameHost host = Start(extraConfig: "[Playback]\nRenderVisualizers = false\n");
         AtAirport(host);
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<AudioVisualizer>());
-    }
-
-    [Fact]
-    public void DroneToggle_Floats_PairsWithThePlayerInRange_Orbits_AndLandsAgain()
-    {
-        GameHost host = Start();
-        Controller speaker = AtAirport(host);
-        host.Execute("warp -6 1 84");
-        host.Execute("key P");
-        host.Execute("wait 0.5");
-        DroneBehaviour drone = speaker.droneBehaviour;
-        Assert.True(drone.IsFloating);
-        Assert.True(speaker.transform.Find("SearchRadiusIndicator").gameObject.activeSelf);
-        host.Execute("wait 3");
-        Assert.Same(Character.localCharacter, drone.FollowTarget);
-        Assert.True(host.Logged("Pairing with Player"));
-        float distance = Vector3.Distance(speaker.transform.position, Character.localCharacter.Center + Vector3.up * DroneBehaviour.HoverHeight);
-        Assert.InRange(distance, 1.5f, 2.5f);    // on its orbit around the player
-        host.Execute("key O");
-        Assert.Contains(host.Log, l => l.Contains("[DroneBehaviour] Dancing: "));
-        host.Execute("key P");
-        Assert.False(drone.IsFloating);
-        Assert.True(drone.DroneRigidbody.useGravity);
-    }
-
-    [Fact]
-    public void YouTubeKey_WithoutTheDownloaderPlugin_SaysTheRadioIsNotAvailable()
-    {
-        GameHost host = Start();
-        Assert.False(ytModuleCompatibility.enabled);
-        Assert.Null(ytModuleCompatibility.GetAPI());
-        host.Execute("key Y");
-        Assert.Equal("YouTube Radio is not available", Hud("Toast"));
-        Assert.False(AudioMaster.IsYouTubeMode);
-    }
-
-    [Fact]
-    public void YouTubeKey_WithTheDownloader_EntersRadioMode_WhereAVideoUrlPlaysThatVideoAndQueuesItsRelatedOnes()
-    {
-        GameHost host = Start(downloader: true);
-        Assert.True(ytModuleCompatibility.enabled && ytModuleCompatibility.IsModuleReady());
-        Controller speaker = AtAirport(host);
-        host.Execute("pickup");
-        host.Execute("key Y");
-        host.Execute("wait 0.1");
-        Assert.True(AudioMaster.IsYouTubeMode);
-        Assert.Equal("START RADIO", speaker.item.UIData.mainInteractPrompt);
-        host.Run("use primary", "wait 0.5", "type https://www.youtube.com/watch?v=vidAlpha001", "key Return");
-        RunUntil(() => YouTubePlayer.Instance.CurrentPlaybackState == PlaybackState.Playing, "the video to play");
-        Assert.Equal("Alpha Song", Hud("Toast"));
-        Assert.Equal(2f, AudioMaster.YouTubeAudioSource.clip.length, 2);
-        Assert.Equal(new[] { "vidBravo002", "vidCharl003" }, YouTubePlayer.Instance.songQueue.Select(t => t.url.Split('=')[1]));
-        Assert.Contains("Alpha Band", File.ReadAllText(Path.Combine(Path.GetTempPath(), "sPEAKerYT", "Cache", "speaker_yt_vidAlpha001.json")));
-        host.Execute("key Y ctrl");
-        Assert.False(AudioMaster.IsYouTubeMode);
-        Assert.Equal("TURN ON", speaker.item.UIData.mainInteractPrompt);
     }
 }

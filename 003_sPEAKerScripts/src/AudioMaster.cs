@@ -593,7 +593,7 @@ namespace sPEAKer.Scripts
             }
 
             // --- ROBUST ICON LOADING FOR LOCAL FILES ---
-            string iconPath = Path.Combine(mixtapePath, "..", "icon.png");
+            string iconPath = Path.Combine(mixtapePath, "icon.png");
             Plugin.Log($"[AudioMaster] Checking for icon at path: {iconPath}", "info");
 
             // Normalize the path to handle any path issues

@@ -158,7 +158,7 @@ namespace sPEAKer.Scripts
         {
             if (PhotonNetwork.IsMasterClient)
             {
-                _photonView.RPC("RPC_SyncQueue", RpcTarget.All, songHashes);
+                _photonView.RPC("RPC_SyncQueue", RpcTarget.All, (object)songHashes);
             }
         }
 
@@ -244,7 +244,7 @@ namespace sPEAKer.Scripts
 
         public void SendRequestUpdateQueue(string[] newQueue)
         {
-            _photonView.RPC("RPC_RequestUpdateQueue", RpcTarget.MasterClient, newQueue);
+            _photonView.RPC("RPC_RequestUpdateQueue", RpcTarget.MasterClient, (object)newQueue);
         }
 
         public void SendRequestQueueState()
@@ -431,7 +431,7 @@ namespace sPEAKer.Scripts
             if (AudioMaster.MixtapeAudioSource != null)
             {
                 actualPlaybackTime = AudioMaster.MixtapeAudioSource.time;
-                volume = AudioMaster.MixtapeAudioSource.volume;
+                volume = AudioMaster.NetworkVolume;
                 Plugin.Log($"[Netcode] PrepareCurrentSyncData - AudioSource.time={actualPlaybackTime}, Volume={volume}, IsPlaying={AudioMaster.MixtapeAudioSource.isPlaying}", "info");
             }
             
@@ -908,7 +908,7 @@ namespace sPEAKer.Scripts
             if (PhotonNetwork.IsMasterClient)
             {
                 Plugin.Log($"[Netcode] Master received Queue State Request from {info.Sender.NickName}.", "info");
-                _photonView.RPC("RPC_SyncQueue", info.Sender, AudioMaster.SongQueue.ToArray());
+                _photonView.RPC("RPC_SyncQueue", info.Sender, (object)AudioMaster.SongQueue.ToArray());
             }
         }
 

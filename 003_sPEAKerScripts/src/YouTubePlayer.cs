@@ -188,8 +188,9 @@ namespace sPEAKer.Scripts {
         CurrentLoadingState = LoadingState.Loading;
         sPEAKerUI.Instance.ShowToast("Downloading...");
         
-        // The current track is downloaded inline, bypassing the preload queue.
-        yield return Client_DownloadSongs(new ytTrack[]{track});
+        // The current track is downloaded at once, bypassing the preload queue, in a coroutine of its
+        // own: a play cancelled by the next one still finishes the download and releases its hash.
+        yield return StartCoroutine(Client_DownloadSongs(new ytTrack[]{track}));
         
         // A failed download is detected only by the missing file, and playback stops with an error
         // state.
@@ -586,7 +587,7 @@ namespace sPEAKer.Scripts {
       // Send to all clients
       Netcode.Instance.BroadcastYouTubePlay(track);
       // Start local playback
-      StartCoroutine(Client_PlaySong(track));
+      HandleNetworkPlay(track);
     }
 
     public void Master_BroadcastPause() {

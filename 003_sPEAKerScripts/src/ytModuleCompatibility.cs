@@ -127,9 +127,11 @@ namespace sPEAKer.Scripts
         public static void HandleNetworkExitYouTubeMode()
         {
             YouTubePlayer.Instance.HandleNetworkExitYouTubeMode();
-            // The speaker's prompt shows the music's state again, not the radio's last one.
+            // The speaker's prompt shows the music's state again, not the radio's last one, and the
+            // airport screens follow the music's source again even when no song was paused for the radio.
             Controller controller = TheObserver.Instance.GetControllerInstance();
             if (controller != null) controller.UpdateMainPrompt(AudioMaster.CurrentPlaybackState);
+            AirportEditor.PlayAllVisualizers(AudioMaster.ActiveSource);
         }
 
         public static void HandleNetworkPlay(ytTrack track) => YouTubePlayer.Instance.HandleNetworkPlay(track);

@@ -1,5 +1,6 @@
 // Stand-in for the game's item in the world, as the speaker uses it: its state (on the ground,
-// held, in a bag), who holds it and held it last, the use buttons and the scroll wheel while held,
+// held, in a bag), who holds it and held it last, the use buttons and the scroll wheel while held
+// (the local holder's wheel turns reach OnScrolled),
 // its on-screen prompts (UIData), Interact (a character takes it in hand), item data, the player's
 // slot check and the Backpack item.
 using System;
@@ -31,6 +32,13 @@ public partial class Item
     public ItemInstanceData data;
     /// <summary>The holder turned the scroll wheel by that much.</summary>
     public Action<float> OnScrolled;
+
+    /// <summary>While the local character holds it, the frame's turn of the scroll wheel reaches OnScrolled.</summary>
+    private void Update()
+    {
+        if (itemState == ItemState.Held && holderCharacter != null && holderCharacter == Character.localCharacter && Input.mouseScrollDelta.y != 0f)
+            OnScrolled?.Invoke(Input.mouseScrollDelta.y);
+    }
 
     /// <summary>The character takes the item in hand: it is held and follows them.</summary>
     public void Interact(Character interactor)

@@ -41,6 +41,8 @@ namespace Photon.Pun
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
+            // Sent from a remote player's client (PhotonNetwork.RunAsRemote): what reaches the host's client is kept for it.
+            if (PhotonNetwork.ToHost(this, methodName, target != RpcTarget.MasterClient || !PhotonNetwork.LocalPlayer.IsMasterClient, parameters)) return;
             bool here;
             switch (target)
             {
@@ -54,11 +56,12 @@ namespace Photon.Pun
 
         public void RPC(string methodName, Player targetPlayer, params object[] parameters)
         {
+            if (PhotonNetwork.ToHost(this, methodName, targetPlayer != null && targetPlayer.IsLocal, parameters)) return;
             if (targetPlayer != null && targetPlayer.IsLocal) Run(methodName, parameters);
             else Debug.Log($"RPC {methodName} of view {ViewID} goes to player {targetPlayer}: that client does not run in this process.");
         }
 
-        private void Run(string methodName, object[] parameters)
+        internal void Run(string methodName, object[] parameters, Player sender = null)
         {
             parameters = parameters ?? new object[0];
             foreach (MonoBehaviour mb in gameObject.GetComponents<MonoBehaviour>())
@@ -69,7 +72,7 @@ namespace Photon.Pun
                     ParameterInfo[] ps = m.GetParameters();
                     object[] args = parameters;
                     if (ps.Length == parameters.Length + 1 && ps[ps.Length - 1].ParameterType == typeof(PhotonMessageInfo))
-                        args = parameters.Concat(new object[] { new PhotonMessageInfo(PhotonNetwork.LocalPlayer, this) }).ToArray();
+                        args = parameters.Concat(new object[] { new PhotonMessageInfo(sender ?? PhotonNetwork.LocalPlayer, this) }).ToArray();
                     if (ps.Length != args.Length) continue;
                     try { m.Invoke(mb, args); }
                     catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }

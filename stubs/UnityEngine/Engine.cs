@@ -22,7 +22,7 @@ namespace UnityEngine
         private static readonly List<(Object obj, float at)> timedDestroy = new List<(Object, float)>();
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
-        private static readonly FrameContext context = new FrameContext();
+        private static FrameContext context = new FrameContext();
 
         /// <summary>Seconds a frame lasts.</summary>
         public static float FrameTime = 1f / 60f;
@@ -32,9 +32,12 @@ namespace UnityEngine
         /// <summary>Destroys everything and starts again at time 0 (a new game process).</summary>
         public static void Reset()
         {
+            // What the last game's objects start as they go posts to that game's context, which never runs again.
+            SynchronizationContext.SetSynchronizationContext(context);
             foreach (GameObject go in gameObjects.ToArray()) DestroyNow(go);
             gameObjects.Clear(); live.Clear(); awoken.Clear(); enabledCalled.Clear(); started.Clear();
-            destroyQueue.Clear(); timedDestroy.Clear(); coroutines.Clear(); context.Clear();
+            destroyQueue.Clear(); timedDestroy.Clear(); coroutines.Clear();
+            context = new FrameContext();
             Time.Reset();
             Input.Reset();
             SceneManager.Reset();
@@ -94,7 +97,8 @@ namespace UnityEngine
         {
             if (c.destroyed) return;
             if (awoken.Add(c)) Send(c, "Awake");
-            if (!c.destroyed && (!(c is Behaviour b) || b.enabled) && enabledCalled.Add(c)) Send(c, "OnEnable");
+            // An object that Awake deactivated gets no OnEnable, as in the engine.
+            if (!c.destroyed && c.gameObject.activeInHierarchy && (!(c is Behaviour b) || b.enabled) && enabledCalled.Add(c)) Send(c, "OnEnable");
         }
 
         private static void Deactivate(Component c)
@@ -120,6 +124,8 @@ namespace UnityEngine
         }
 
         internal static void QueueDestroy(Object obj) { if (!destroyQueue.Contains(obj)) destroyQueue.Add(obj); }
+        /// <summary>True for an object destroyed this frame that is still there until the frame ends.</summary>
+        internal static bool DestroyQueued(Object obj) => destroyQueue.Contains(obj);
         internal static void DestroyAfter(Object obj, float t) => timedDestroy.Add((obj, Time.time + t));
 
         internal static void DestroyNow(Object obj)
@@ -127,6 +133,8 @@ namespace UnityEngine
             if (ReferenceEquals(obj, null) || obj.destroyed) return;
             if (obj is GameObject go)
             {
+                // Every script of the object and its children hears OnDisable before any is destroyed, as in the engine.
+                foreach (Transform t in go.transform.SelfAndDescendants()) foreach (Component c in t.gameObject.components.ToArray()) if (!c.destroyed) Deactivate(c);
                 foreach (Transform child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
                 foreach (Component c in go.components.ToArray()) DestroyComponent(c);
                 go.transform.parent?.children.Remove(go.transform);
@@ -247,7 +255,8 @@ namespace UnityEngine
             foreach (Coroutine c in coroutines.ToArray())
             {
                 if (c.done) { coroutines.Remove(c); continue; }
-                if (c.Ready()) c.Step();
+                // A coroutine that already ran this frame (started during it) resumes from the next one, as in the engine.
+                if (c.Ready() && c.steppedFrame != Time.frameCount) c.Step();
                 if (c.done) coroutines.Remove(c);
             }
         }
@@ -298,7 +307,6 @@ namespace UnityEngine
             private readonly Queue<(SendOrPostCallback, object)> posted = new Queue<(SendOrPostCallback, object)>();
             public override void Post(SendOrPostCallback d, object state) { lock (posted) posted.Enqueue((d, state)); }
             public override void Send(SendOrPostCallback d, object state) => d(state);
-            public void Clear() { lock (posted) posted.Clear(); }
             public void Run()
             {
                 int n;
@@ -326,6 +334,7 @@ namespace UnityEngine
         private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal IEnumerator Root;
         internal bool done;
+        internal int steppedFrame = -1;
         private object waitingOn;
         private float resumeAt;
 
@@ -347,6 +356,7 @@ namespace UnityEngine
 
         internal void Step()
         {
+            steppedFrame = Time.frameCount;
             waitingOn = null;
             while (!done)
             {

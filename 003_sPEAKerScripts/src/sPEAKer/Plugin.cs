@@ -445,7 +445,6 @@ namespace sPEAKer
       // Unsubscribing here stops the static scene event from calling into a destroyed plugin.
       SceneManager.sceneLoaded -= OnSceneLoaded;
       Instance = null;
-      LogObj = null;
     }
 
     private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
