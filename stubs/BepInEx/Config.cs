@@ -22,38 +22,18 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
-    }
-
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) { MinValue = minValue; MaxValue = maxValue; }
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override string ToDescriptionString() => $"# Acceptable value range: From {MinValue} to {MaxValue}";
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
-        public T[] AcceptableValues { get; }
-        public override object Clamp(object value) => AcceptableValues.Contains((T)value) ? value : AcceptableValues[0];
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
     }
 
     public class ConfigDescription
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags;
+            Description = description ?? ""; AcceptableValues = acceptableValues;
         }
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
@@ -82,7 +62,6 @@ namespace BepInEx.Configuration
         private T value;
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description) { value = defaultValue; }
-        public event EventHandler SettingChanged;
         public T Value
         {
             get => value;
@@ -91,7 +70,6 @@ namespace BepInEx.Configuration
                 if (Description.AcceptableValues != null) value = (T)Description.AcceptableValues.Clamp(value);
                 if (Equals(this.value, value)) return;
                 this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }
@@ -113,9 +91,6 @@ namespace BepInEx.Configuration
         }
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public IEnumerable<ConfigDefinition> Keys => entries.Keys;
-        public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-        public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -133,11 +108,6 @@ namespace BepInEx.Configuration
             }
             if (SaveOnConfigSet) Save();
             return entry;
-        }
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            entry = entries.TryGetValue(new ConfigDefinition(section, key), out ConfigEntryBase e) ? e as ConfigEntry<T> : null;
-            return entry != null;
         }
 
         internal void OnSettingChanged(ConfigEntryBase entry) { if (SaveOnConfigSet) Save(); }
@@ -226,8 +196,6 @@ namespace BepInEx.Configuration
         public IEnumerable<KeyCode> Modifiers => keys == null ? new KeyCode[0] : keys.Skip(1);
         /// <summary>True in the frame the main key goes down while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && Modifiers.All(Input.GetKey);
         public string Serialize() => MainKey == KeyCode.None ? "None" : string.Join(" + ", keys);
         public static KeyboardShortcut Deserialize(string str)
         {

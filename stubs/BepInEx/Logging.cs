@@ -32,17 +32,13 @@ namespace BepInEx.Logging
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
-        public event EventHandler<LogEventArgs> LogEvent;
         public void Log(LogLevel level, object data)
         {
             var args = new LogEventArgs(data, level, this);
-            LogEvent?.Invoke(this, args);
             foreach (ILogListener l in new List<ILogListener>(Logger.Listeners)) l.LogEvent(this, args);
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
         public void Dispose() { }

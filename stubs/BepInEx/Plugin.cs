@@ -33,9 +33,6 @@ namespace BepInEx
         public DependencyFlags Flags { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute { public BepInProcess(string ProcessName) { } }
-
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
@@ -67,19 +64,12 @@ namespace BepInEx
         /// <summary>Not a BepInEx API: the host sets the game folder here before loading plug-ins.</summary>
         public static void SetPaths(string gameRootPath)
         {
-            GameRootPath = gameRootPath;
-            BepInExRootPath = Path.Combine(gameRootPath, "BepInEx");
-            ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
-            CachePath = Path.Combine(BepInExRootPath, "cache");
-            BepInExConfigPath = Path.Combine(ConfigPath, "BepInEx.cfg");
+            string bepInExRootPath = Path.Combine(gameRootPath, "BepInEx");
+            ConfigPath = Path.Combine(bepInExRootPath, "config");
+            PluginPath = Path.Combine(bepInExRootPath, "plugins");
         }
-        public static string GameRootPath { get; private set; } = "";
-        public static string BepInExRootPath { get; private set; } = "";
         public static string ConfigPath { get; private set; } = "";
         public static string PluginPath { get; private set; } = "";
-        public static string CachePath { get; private set; } = "";
-        public static string BepInExConfigPath { get; private set; } = "";
     }
 }
 

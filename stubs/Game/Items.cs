@@ -12,7 +12,6 @@ using Zorro.Core.Serizalization;
 public partial class Item : MonoBehaviourPun
 {
     public ushort itemID;
-    public string UIName => name;
 }
 
 public partial class ItemDatabase : ScriptableObject
@@ -85,7 +84,6 @@ public static partial class ItemInstanceDataHandler
 {
     private static readonly Dictionary<Guid, ItemInstanceData> instances = new Dictionary<Guid, ItemInstanceData>();
     public static void AddInstanceData(ItemInstanceData instanceData) => instances[instanceData.guid] = instanceData;
-    public static bool TryGetInstanceData(Guid guid, out ItemInstanceData instanceData) => instances.TryGetValue(guid, out instanceData);
 }
 
 public partial class ItemSlot

@@ -34,13 +34,11 @@ public partial class MapHandler : Singleton<MapHandler>
 public partial class Campfire : MonoBehaviour
 {
     public Segment advanceToSegment;
-    public bool Lit { get; private set; }
 
     /// <summary>A character has finished lighting the campfire: it burns and the map advances.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact_CastFinished(Character interactor)
     {
-        Lit = true;
         MapHandler map = MapHandler.Instance;
         if (map != null && advanceToSegment > map.currentSegment)
             map.currentSegment = advanceToSegment;

@@ -26,11 +26,9 @@ namespace PEAKLib.Core
         private static readonly Dictionary<string, ModDefinition> mods = new Dictionary<string, ModDefinition>();
         internal readonly List<PeakBundle> bundles = new List<PeakBundle>();
 
-        public string Id { get; }
         public string Name { get; }
-        public Version Version { get; }
 
-        private ModDefinition(BepInPlugin metadata) { Id = metadata.GUID; Name = metadata.Name; Version = metadata.Version; }
+        private ModDefinition(BepInPlugin metadata) { Name = metadata.Name; }
 
         /// <summary>The mod of that plug-in: one per GUID.</summary>
         public static ModDefinition GetOrCreate(BepInPlugin metadata)

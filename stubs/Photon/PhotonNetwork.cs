@@ -101,13 +101,6 @@ namespace Photon.Pun
             return go;
         }
 
-        public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
-        {
-            GameObject go = Instantiate(prefabName, position, rotation, group, data);
-            if (go != null) foreach (PhotonView view in go.GetComponentsInChildren<PhotonView>(true)) view.OwnerActorNr = 0;
-            return go;
-        }
-
         public static void Destroy(PhotonView targetView) { if (targetView != null) Destroy(targetView.gameObject); }
         public static void Destroy(GameObject targetGo)
         {

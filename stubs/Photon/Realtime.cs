@@ -30,7 +30,6 @@ namespace Photon.Realtime
         public Room(string name) { Name = name; }
         public string Name { get; }
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
-        public int PlayerCount => Players.Count;
         public Player GetPlayer(int id) => Players.TryGetValue(id, out Player p) ? p : null;
         public int MasterClientId { get; internal set; }
     }

@@ -18,11 +18,6 @@ namespace UnityEngine
         public AssetBundle assetBundle { get; internal set; }
     }
 
-    public partial class AssetBundleRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-    }
-
     public partial class AssetBundle : Object
     {
         private readonly Dictionary<string, JObject> entries = new Dictionary<string, JObject>();
@@ -63,15 +58,6 @@ namespace UnityEngine
             if (!loaded.TryGetValue(key, out Object asset)) loaded[key] = asset = Make(entries[key]);
             if (asset is GameObject go && typeof(Component).IsAssignableFrom(type)) return go.GetComponent(type);
             return asset != null && type.IsInstanceOfType(asset) ? asset : null;
-        }
-
-        public AssetBundleRequest LoadAssetAsync<T>(string assetName) where T : Object => new AssetBundleRequest { asset = LoadAsset<T>(assetName) };
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects) foreach (Object o in loaded.Values) DestroyImmediate(o);
-            loaded.Clear();
-            entries.Clear();
         }
 
         private static Object Make(JObject entry)

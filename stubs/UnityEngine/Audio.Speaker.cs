@@ -23,7 +23,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public AudioDataLoadState loadState { get; private set; } = AudioDataLoadState.Unloaded;
-        public bool preloadAudioData { get; set; } = true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -43,20 +42,6 @@ namespace UnityEngine
 
         /// <summary>The samples are decoded when the clip is made, so loading only reports them ready.</summary>
         public bool LoadAudioData() { if (loadState == AudioDataLoadState.Unloaded) loadState = AudioDataLoadState.Loaded; return loadState == AudioDataLoadState.Loaded; }
-        public bool UnloadAudioData() { loadState = AudioDataLoadState.Unloaded; return true; }
-
-        public bool GetData(float[] buffer, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            for (int i = 0; i < buffer.Length; i++) buffer[i] = start + i < data.Length ? data[start + i] : 0f;
-            return true;
-        }
-
-        public bool SetData(float[] buffer, int offsetSamples)
-        {
-            Array.Copy(buffer, 0, data, offsetSamples * channels, Math.Min(buffer.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
     }
 
     public partial class AnimationCurve
@@ -72,15 +57,6 @@ namespace UnityEngine
         }
         /// <summary>Tangents are not kept: the curve is evaluated linearly between keys.</summary>
         public void SmoothTangents(int index, float weight) { if (index < 0 || index >= keys.Count) throw new ArgumentOutOfRangeException(nameof(index)); }
-        public float Evaluate(float time)
-        {
-            if (keys.Count == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Count; i++)
-                if (time <= keys[i].time)
-                    return Mathf.Lerp(keys[i - 1].value, keys[i].value, (time - keys[i - 1].time) / (keys[i].time - keys[i - 1].time));
-            return keys[keys.Count - 1].value;
-        }
     }
 
     public partial class AudioSource : Behaviour
@@ -96,14 +72,12 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public float dopplerLevel { get; set; } = 1f;
         public bool spatialize { get; set; }
-        public int priority { get; set; } = 128;
         public AudioRolloffMode rolloffMode { get; set; }
 
         /// <summary>The playing position in seconds, within the clip.</summary>
@@ -112,10 +86,8 @@ namespace UnityEngine
             get => time_;
             set => time_ = clip_ == null ? 0f : Mathf.Clamp(value, 0f, clip_.length);
         }
-        public int timeSamples { get => clip_ == null ? 0 : (int)(time_ * clip_.frequency); set => time = clip_ == null ? 0f : (float)value / clip_.frequency; }
 
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[type] = curve;
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves.TryGetValue(type, out AnimationCurve c) ? c : null;
 
         /// <summary>Plays from the current position; a source already playing starts its clip again.</summary>
         public void Play()
@@ -125,12 +97,9 @@ namespace UnityEngine
             isPlaying = true;
             paused = false;
         }
-        public void PlayDelayed(float delay) => Play();
         public void Stop() { isPlaying = false; paused = false; time_ = 0f; }
         public void Pause() { if (isPlaying) { isPlaying = false; paused = true; } }
         public void UnPause() { if (paused) { isPlaying = true; paused = false; } }
-        public void PlayOneShot(AudioClip oneShot) => PlayOneShot(oneShot, 1f);
-        public void PlayOneShot(AudioClip oneShot, float volumeScale) { if (oneShot != null) Debug.Log($"AudioSource {name} plays one shot {oneShot.name}"); }
 
         private void Start() { if (playOnAwake && clip_ != null) Play(); }
 

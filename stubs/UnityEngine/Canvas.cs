@@ -22,8 +22,5 @@ namespace UnityEngine.UI
 
     public partial class Image : MaskableGraphic { }
 
-    public partial class Text : MaskableGraphic
-    {
-        public virtual string text { get; set; } = "";
-    }
+    public partial class Text : MaskableGraphic { }
 }

@@ -42,7 +42,6 @@ namespace UnityEngine
             Input.Reset();
             SceneManager.Reset();
             DontDestroyScene = SceneManager.NewScene("DontDestroyOnLoad", -1);
-            Application.ResetQuitting();
             SynchronizationContext.SetSynchronizationContext(context);
         }
 
@@ -297,7 +296,6 @@ namespace UnityEngine
         /// <summary>The game quits: OnApplicationQuit, then every object is destroyed.</summary>
         public static void Quit()
         {
-            Application.RaiseQuitting();
             foreach (Component c in live.ToArray()) if (!c.destroyed) Send(c, "OnApplicationQuit");
             foreach (GameObject go in gameObjects.ToArray()) if (go.transform.parent == null) DestroyNow(go);
         }
@@ -391,7 +389,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -416,18 +413,9 @@ namespace UnityEngine
         public override bool keepWaiting => !predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     public partial class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed;
         internal void Complete() { isDone = true; completed?.Invoke(this); }
     }
@@ -437,16 +425,9 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
-        public static float realtimeSinceStartup => time;
-        public static float timeSinceLevelLoad => time - levelLoadedAt;
-        public static double timeAsDouble => time;
         public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
-        internal static float levelLoadedAt;
-        internal static void Reset() { time = 0; deltaTime = 0; frameCount = 0; levelLoadedAt = 0; timeScale = 1f; }
+        internal static void Reset() { time = 0; deltaTime = 0; frameCount = 0; }
         internal static void Advance(float dt) { deltaTime = dt; time += dt; frameCount++; }
     }
 }

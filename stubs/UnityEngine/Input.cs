@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's Input: keys that the host or a test presses for one frame
-// (with modifiers held), the mouse position, buttons and scroll wheel.
+// (with modifiers held), and the scroll wheel.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -8,16 +8,12 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> releaseAtEnd = new HashSet<KeyCode>();
 
-        public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
-        public static bool anyKeyDown => down.Count > 0;
-        public static bool anyKey => held.Count > 0;
         public static string inputString { get; set; } = "";
 
-        internal static void Reset() { down.Clear(); held.Clear(); up.Clear(); releaseAtEnd.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
+        internal static void Reset() { down.Clear(); held.Clear(); releaseAtEnd.Clear(); mouseScrollDelta = Vector2.zero; inputString = ""; }
 
         /// <summary>Not a Unity API: the key goes down this frame and up at its end; the modifiers are held with it.</summary>
         public static void Press(KeyCode key, params KeyCode[] modifiers)
@@ -27,12 +23,12 @@ namespace UnityEngine
         }
         /// <summary>Not a Unity API: a key or mouse button held down until Release.</summary>
         public static void Hold(KeyCode key) { if (held.Add(key)) down.Add(key); }
-        public static void Release(KeyCode key) { if (held.Remove(key)) up.Add(key); }
+        public static void Release(KeyCode key) { held.Remove(key); }
 
         internal static void EndFrame()
         {
-            down.Clear(); up.Clear();
-            foreach (KeyCode k in releaseAtEnd) if (held.Remove(k)) up.Add(k);
+            down.Clear();
+            foreach (KeyCode k in releaseAtEnd) held.Remove(k);
             releaseAtEnd.Clear();
             mouseScrollDelta = Vector2.zero;
             inputString = "";
@@ -40,32 +36,6 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKey(KeyCode key) => held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetKeyDown(string name) => GetKeyDown(KeyCodeOf(name));
-        public static bool GetKey(string name) => GetKey(KeyCodeOf(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(KeyCodeOf(name));
-        public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axis) => axis == "Mouse ScrollWheel" ? mouseScrollDelta.y * 0.1f : 0f;
-        public static float GetAxisRaw(string axis) => GetAxis(axis);
-
-        private static KeyCode KeyCodeOf(string name)
-        {
-            switch (name.ToLowerInvariant())
-            {
-                case "left shift": return KeyCode.LeftShift;
-                case "right shift": return KeyCode.RightShift;
-                case "left ctrl": return KeyCode.LeftControl;
-                case "right ctrl": return KeyCode.RightControl;
-                case "left alt": return KeyCode.LeftAlt;
-                case "right alt": return KeyCode.RightAlt;
-                case "space": return KeyCode.Space;
-                case "return": case "enter": return KeyCode.Return;
-                case "escape": return KeyCode.Escape;
-                default: return System.Enum.TryParse(name, true, out KeyCode k) ? k : KeyCode.None;
-            }
-        }
     }
 
     public enum KeyCode

@@ -28,8 +28,6 @@ namespace UnityEngine
             return obj;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) => JsonConvert.PopulateObject(json, objectToOverwrite, settings);
-
         private sealed class FieldsOnly : DefaultContractResolver
         {
             protected override System.Collections.Generic.List<MemberInfo> GetSerializableMembers(Type objectType) =>

@@ -8,17 +8,11 @@ using System.Threading;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public partial class DownloadHandler : IDisposable
     {
         public byte[] data { get; internal set; }
-        public string text => data == null ? null : System.Text.Encoding.UTF8.GetString(data);
-        public bool isDone { get; internal set; }
-        public string error { get; internal set; }
         internal virtual void Receive(string path, byte[] bytes) { data = bytes; }
         public void Dispose() { }
     }
@@ -29,7 +23,6 @@ namespace UnityEngine.Networking
     {
         private readonly AudioType audioType;
         public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
         public AudioClip audioClip { get; private set; }
 
         public DownloadHandlerAudioClip(string uri, AudioType audioType) { this.audioType = audioType; }
@@ -49,20 +42,18 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
         public string url { get; set; }
-        public string method { get; set; } = "GET";
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public long responseCode { get; private set; }
-        public bool isDone { get; private set; }
 
-        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
+        public UnityWebRequest(string url, string method) { this.url = url; }
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerBuffer() };
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var op = new UnityWebRequestAsyncOperation { webRequest = this, isDone = false };
+            var op = new UnityWebRequestAsyncOperation { isDone = false };
             if (SynchronizationContext.Current != null) SynchronizationContext.Current.Post(_ => Finish(op), null);
             else Finish(op);
             return op;
@@ -94,8 +85,6 @@ namespace UnityEngine.Networking
                     Fail(Result.DataProcessingError, 200, e.Message);
                 }
             }
-            isDone = true;
-            if (downloadHandler != null) downloadHandler.isDone = true;
             op.Complete();
         }
 
@@ -104,7 +93,6 @@ namespace UnityEngine.Networking
             result = r;
             responseCode = code;
             error = message;
-            if (downloadHandler != null) downloadHandler.error = message;
         }
 
         public void Dispose() => downloadHandler?.Dispose();

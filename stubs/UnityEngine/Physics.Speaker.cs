@@ -7,9 +7,6 @@ namespace UnityEngine
     {
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
@@ -18,11 +15,7 @@ namespace UnityEngine
         public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
     }
 
-    public partial class Collider : Component
-    {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-    }
+    public partial class Collider : Component { }
 
     /// <summary>Colours along 0..1: linear between its keys.</summary>
     public partial class Gradient

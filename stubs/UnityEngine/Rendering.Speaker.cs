@@ -62,24 +62,17 @@ namespace UnityEngine
 
         public void SetFloat(string n, float v) => values[n] = v;
         public void SetFloat(int id, float v) => values[Key(id)] = v;
-        public float GetFloat(string n) => Get<float>(n);
         public void SetInt(string n, int v) => values[n] = v;
-        public int GetInt(string n) => Get<int>(n);
         public void SetColor(string n, Color v) => values[n] = v;
         public Color GetColor(string n) => values.TryGetValue(n, out object v) && v is Color c ? c : Color.white;
-        public void SetVector(string n, Vector4 v) => values[n] = v;
         public void SetTexture(string n, Texture t) => values[n] = t;
         public Texture GetTexture(string n) => Get<Texture>(n);
-        public bool HasProperty(string n) => values.ContainsKey(n);
         public void SetFloatArray(string n, float[] v) => values[n] = (float[])v.Clone();
         public void SetFloatArray(int id, float[] v) => values[Key(id)] = (float[])v.Clone();
-        public float[] GetFloatArray(string n) => Get<float[]>(n);
         public void SetVectorArray(string n, Vector4[] v) => values[n] = (Vector4[])v.Clone();
         public void SetVectorArray(int id, Vector4[] v) => values[Key(id)] = (Vector4[])v.Clone();
-        public Vector4[] GetVectorArray(string n) => Get<Vector4[]>(n);
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
     }
 
     public partial class Texture : Object
@@ -94,22 +87,18 @@ namespace UnityEngine
     public partial class Texture2D : Texture
     {
         private Color[] pixels;
-        public TextureFormat format { get; private set; }
         public bool isReadable => true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width; this.height = height; format = textureFormat;
+            this.width = width; this.height = height;
             pixels = new Color[width * height];
         }
 
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? pixels[y * width + x] : Color.clear;
         public void SetPixels(Color[] colors) { if (colors.Length != pixels.Length) throw new ArgumentException("Color array size does not match the texture"); pixels = (Color[])colors.Clone(); }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() => DrawCount++;
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) => Apply();
 
         /// <summary>
         /// Takes a PNG or JPEG: the texture gets the image's size (its pixels are not decoded: nothing
@@ -135,7 +124,7 @@ namespace UnityEngine
                 }
             }
             if (w <= 0 || h <= 0) return false;
-            width = w; height = h; format = TextureFormat.RGBA32;
+            width = w; height = h;
             pixels = new Color[w * h];
             return true;
         }
@@ -145,10 +134,8 @@ namespace UnityEngine
 
     public partial class RenderTexture : Texture
     {
-        public int depth { get; }
-        public bool IsCreated() => created;
         private bool created;
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
         public bool Create() { created = true; return true; }
         public void Release() => created = false;
     }
@@ -165,18 +152,13 @@ namespace UnityEngine
 
     public partial class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
             if (rect.x < 0 || rect.y < 0 || rect.x + rect.width > texture.width || rect.y + rect.height > texture.height)
                 throw new ArgumentException("Could not create sprite: the rect lies outside the texture");
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture.name };
+            return new Sprite { name = texture.name };
         }
     }
 
@@ -190,7 +172,6 @@ namespace UnityEngine
             set => materials_ = value;
         }
         public Material material { get => materials[0]; set => materials = new[] { value }; }
-        public Material sharedMaterial { get => material; set => material = value; }
     }
 
     public partial class Light : Behaviour

@@ -6,8 +6,7 @@ namespace TMPro
     [System.Flags]
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
 
-    public partial class TMP_Asset : UnityEngine.ScriptableObject { }
-    public partial class TMP_FontAsset : TMP_Asset { }
+    public partial class TMP_FontAsset : UnityEngine.ScriptableObject { }
 
     public partial class TMP_Text
     {

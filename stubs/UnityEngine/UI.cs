@@ -35,10 +35,7 @@ namespace TMPro
 
 namespace UnityEngine
 {
-    public partial class Renderer : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public partial class Renderer : Component { }
     public partial class MeshRenderer : Renderer { }
     public partial class MeshFilter : Component { }
 }

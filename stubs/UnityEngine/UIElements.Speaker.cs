@@ -2,8 +2,5 @@
 // imports it (and uses none of it); VisualElement, its base element, stands for it.
 namespace UnityEngine.UIElements
 {
-    public partial class VisualElement
-    {
-        public string name { get; set; }
-    }
+    public partial class VisualElement { }
 }

@@ -29,11 +29,9 @@ namespace ytModule
         }
     }
 
-    /// <summary>A playlist: its id, title and the URLs of its videos in order.</summary>
+    /// <summary>A playlist: the URLs of its videos in order.</summary>
     public class PlaylistInfo
     {
-        public string Id { get; set; }
-        public string Title { get; set; }
         public List<string> Entries { get; set; } = new List<string>();
     }
 
@@ -96,8 +94,6 @@ namespace ytModule
             JObject list = JObject.Parse(File.ReadAllText(path));
             onSuccess?.Invoke(new PlaylistInfo
             {
-                Id = id,
-                Title = (string)list["title"] ?? id,
                 Entries = (list["videos"] as JArray ?? new JArray()).Select(v => VideoUrl((string)v)).ToList(),
             });
         }
