@@ -118,6 +118,32 @@ public class SpeakerDroneTests
     }
 
     [Fact]
+    public void CtrlP_InHovering_EndsAtTheRecallingPlayer_AndHoldsThere()
+    {
+        Room(hostNear: false);
+        FloatAndPair();
+        foreach (int _ in new[] { 0, 1 }) host.Execute("as Bob key P RightAlt RightShift");
+        Assert.Equal(DroneBehaviourMode.Hovering, drone.CurrentBehaviourMode);
+        host.Execute("key P ctrl");
+        host.Execute("wait 6");
+        Assert.True(Logged("Recall complete, following Host."));
+        Assert.InRange(OrbitDistance(me), 0f, 1f);                // not back where Hovering began
+    }
+
+    [Fact]
+    public void Manual_SearchesForNobody_SoTheDriversPLandsIt()
+    {
+        Room(hostNear: false);                                    // Bob in range, the host far off
+        host.Execute("key P RightAlt RightShift");
+        host.Execute("wait 2");
+        Assert.Equal(DroneBehaviourMode.Manual, drone.CurrentBehaviourMode);
+        Assert.False(Logged("Pairing with"));
+        Assert.False(speaker.transform.Find("SearchRadiusIndicator").gameObject.activeSelf);
+        host.Execute("key P");
+        Assert.False(drone.IsFloating);
+    }
+
+    [Fact]
     public void RightAltRightShiftP_WhileFloating_CyclesOrbitingManualHovering_EachAnnouncedToAll()
     {
         Room(hostNear: true);

@@ -11,9 +11,10 @@ namespace sPEAKer.Scripts
     /// The speaker's drone mode. Float state, follow target and recall are set by
     /// Controller.HandleNetworkFloatModeToggle on every client; this component flies the speaker
     /// accordingly. While floating without a target the host searches for players within
-    /// SearchRadius and pairs the nearest one for everyone; with a target the current behaviour
-    /// mode (Orbiting, Manual, Hovering) moves it. Dance moves and lasers run on every client from
-    /// the network; only the host picks a move, fires and judges laser hits.
+    /// SearchRadius and pairs the nearest one for everyone, except in Manual, where a player steers
+    /// it; with a target the current behaviour mode (Orbiting, Manual, Hovering) moves it. Dance
+    /// moves and lasers run on every client from the network; only the host picks a move, fires and
+    /// judges laser hits.
     /// </summary>
     public class DroneBehaviour : MonoBehaviour
     {
@@ -40,7 +41,7 @@ namespace sPEAKer.Scripts
         public Rigidbody DroneRigidbody { get; private set; }
         /// <summary>
         /// The point the drone hovers at when it has nowhere to go: above where it took off, or
-        /// where Hovering mode was entered.
+        /// where Hovering mode was entered or a recall ended.
         /// </summary>
         public Vector3 HoverPoint { get; set; }
 
@@ -101,7 +102,7 @@ namespace sPEAKer.Scripts
                 UpdateRecall();
                 return;
             }
-            if (FollowTarget == null) SearchForPlayers();
+            if (IsSearching) SearchForPlayers();
             if (_danceRoutine == null) _behaviour.UpdateBehaviour(this);
         }
 
@@ -148,9 +149,13 @@ namespace sPEAKer.Scripts
         private void UpdateSearchIndicator()
         {
             if (_searchIndicator == null) return;
-            bool searching = IsFloating && FollowTarget == null && !IsBeingRecalled;
-            if (_searchIndicator.activeSelf != searching) _searchIndicator.SetActive(searching);
+            if (_searchIndicator.activeSelf != IsSearching) _searchIndicator.SetActive(IsSearching);
         }
+
+        /// <summary>
+        /// A drone steered by hand looks for nobody to follow.
+        /// </summary>
+        private bool IsSearching => IsFloating && FollowTarget == null && !IsBeingRecalled && CurrentBehaviourMode != DroneBehaviourMode.Manual;
 
         /// <summary>
         /// Only the host searches, so one pairing goes out for everyone. The nearest player within
@@ -188,7 +193,8 @@ namespace sPEAKer.Scripts
         }
 
         /// <summary>
-        /// Flies straight to the recalling player; once close it follows them as usual.
+        /// Flies straight to the recalling player; once close it follows them as usual, and hovers
+        /// there in Hovering.
         /// </summary>
         private void UpdateRecall()
         {
@@ -203,6 +209,7 @@ namespace sPEAKer.Scripts
             if (Vector3.Distance(CurrentPosition, target) <= RecallArriveDistance)
             {
                 IsBeingRecalled = false;
+                HoverPoint = target;
                 Plugin.Log($"[DroneBehaviour] Recall complete, following {FollowTarget.characterName}.", "info");
             }
         }

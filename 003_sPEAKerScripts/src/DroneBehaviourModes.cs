@@ -90,7 +90,7 @@ namespace sPEAKer.Scripts
     }
 
     /// <summary>
-    /// Stays where it was when the mode began, turning to watch the followed player.
+    /// Stays where it was when the mode began (or where a recall brought it), turning to watch the followed player.
     /// </summary>
     public class HoveringDroneBehaviour : IDroneBehaviour
     {
