@@ -801,6 +801,26 @@ namespace PEAK_Checkpoint_Save
             if (!PhotonNetwork.OfflineMode)
             {
                 pv.RPC("RPC_Loadingscreen", RpcTarget.Others, "false", Convert.ToString($"{Color.cyan.r},{Color.cyan.g},{Color.cyan.b}"), "null");
+
+                // The one-time load deletes the coop saves only once every player's has been read.
+                if (configOnetimeLoad.Value)
+                {   
+                    try
+                    {
+                        if (PhotonNetwork.IsMasterClient)
+                        {
+                            var files = Directory.GetFiles(Path.Combine(Paths.PluginPath+@"\Checkpoint_Save\Coop"));
+                            foreach (var f in files)
+                            {
+                                File.Delete(f);
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogError($"[Checkpoint_Save] Error while deleting save files: {ex}");
+                    }
+                }
             }
         }
 
@@ -2027,25 +2047,6 @@ namespace PEAK_Checkpoint_Save
                 StartCoroutine(JumpToMapSegment(data!));
                 StartCoroutine(LoadInventoryDelayed());
 
-                if (configOnetimeLoad.Value)
-                {   
-                    try
-                    {
-                        if (PhotonNetwork.IsMasterClient)
-                        {
-                            var files = Directory.GetFiles(Path.Combine(Paths.PluginPath+@"\Checkpoint_Save\Coop"));
-                            foreach (var f in files)
-                            {
-                                File.Delete(f);
-                            }
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.LogError($"[Checkpoint_Save] Error while deleting save files: {ex}");
-                    }
-                }
-                
                 ShowMessage("Save game loaded!", Color.cyan, 4f);
                 pv.RPC("RPC_SendMessage", RpcTarget.Others, "Save game loaded!", Convert.ToString($"{Color.cyan.r},{Color.cyan.g},{Color.cyan.b}"), "4");
                 RecentlyLoaded = Time.time + 15f;
