@@ -262,6 +262,15 @@ public class SpeakerMusicTests
     }
 
     [Fact]
+    public void DestroyedSpeaker_WithNoHostCharacterToRespawnItAt_IsTriedAgainAtEachCheck()
+    {
+        GameHost host = Start(room: true);
+        AtAirport(host);
+        host.Run("destroy sPEAKer", "destroy Character", "wait 12");
+        Assert.True(host.Log.Count(l => l.Contains("Cannot find any valid character for recovery. Will retry on next validation cycle.")) > 1);
+    }
+
+    [Fact]
     public void Join_TheHostSendsItsState_AndTheJoinersClientTakesItAndConfirms()
     {
         (GameHost host, Controller speaker) = PlayingInHand();

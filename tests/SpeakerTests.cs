@@ -65,7 +65,7 @@ public class SpeakerTests
     }
 
     [Fact]
-    public void PauseMenuSlider_SetsTheLocalVolumeOnly_AndRecordsItsMilestoneOnce()
+    public void PauseMenuSlider_SetsTheLocalVolumeOnly_AndRecordsNoMilestoneWhileMilestonesAreOff()
     {
         GameHost host = Start();
         AtAirport(host);
@@ -78,7 +78,7 @@ public class SpeakerTests
         Assert.Equal(0.75f, AudioMaster.LocalVolumeMultiplier);
         Assert.Equal(0.35f, AudioMaster.NetworkVolume);
         Assert.Equal(0.35f * 0.75f, AudioMaster.MixtapeAudioSource.volume, 4);
-        Assert.Equal(1, host.Log.Count(l => l.Contains("Milestone unlocked: MyWay")));
+        Assert.False(host.Logged("Milestone unlocked: MyWay"));
     }
 
     [Fact]

@@ -127,6 +127,10 @@ public class SpeakerYouTubeTests
         RunUntil(() => host.Log.Count(l => l.Contains("Broadcasting play for " + Watch + "vidAlpha001")) == plays + 1, "Alpha to start again");
         RunUntilPlaying("vidAlpha001");
         Assert.Equal(new[] { "vidCharl003", "vidCharl003", "vidDelta004" }, Queued());
+
+        host.Run("join Ann", "drop", "as Ann pickup", "as Ann use secondary alt");   // a joined player's loop goes through the host
+        Assert.Equal("Loop is OFF", Hud("Toast"));
+        Assert.True(host.Logged("[Netcode] YouTube loop state updated: None"));
     }
 
     [Fact]
@@ -149,6 +153,20 @@ public class SpeakerYouTubeTests
         }
         host.Execute("use secondary shift");
         RunUntilPlaying("vidDelta004");
+    }
+
+    [Fact]
+    public void QueueSyncsInARow_AtAJoinedClient_LeaveNoDownloadWaitingForever()
+    {
+        foreach (string f in Directory.Exists(Cache) ? Directory.GetFiles(Cache, "speaker_yt_vidBravo002.*") : new string[0]) File.Delete(f);
+        GameHost host = Radio(out _);
+        host.Execute("join Ann");
+        Photon.Realtime.Player ann = Photon.Pun.PhotonNetwork.PlayerListOthers.Single();
+        var queue = new[] { new ytTrack(Watch + "vidBravo002", "Host") };
+        foreach (int _ in new[] { 0, 1 })   // Ann's client preloads Bravo; the next sync replaces that preload mid-download
+            Photon.Pun.PhotonNetwork.RunAsRemote(ann, () => YouTubePlayer.Instance.HandleNetworkYouTubeQueueSync(queue));
+        Submit(host, Watch + "vidBravo002");
+        RunUntilPlaying("vidBravo002");
     }
 
     [Fact]

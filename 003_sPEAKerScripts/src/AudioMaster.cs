@@ -1246,7 +1246,7 @@ namespace sPEAKer.Scripts
             {
                 elapsed += Time.deltaTime;
                 // Fades to silence over fadeDuration, then restores the starting volume; by then
-                // the white-noise clip has run three quarters of its length.
+                // the white-noise clip has run its whole length.
                 MixtapeAudioSource.volume = Mathf.Lerp(startVolume, 0f, elapsed / fadeDuration);
                 yield return null;
             }
@@ -1313,7 +1313,7 @@ namespace sPEAKer.Scripts
             LocalVolumeMultiplier = Mathf.Clamp01(volume);
             // Changes smaller than 0.01 do not count, so sliders jittering around a value do not
             // trigger the milestone.
-            if (Mathf.Abs(oldVolume - LocalVolumeMultiplier) > 0.01f) {MilestoneTracker.Instance.UnlockMyWay();}
+            if (Mathf.Abs(oldVolume - LocalVolumeMultiplier) > 0.01f && Plugin.MilestonesEnabled) {MilestoneTracker.Instance.UnlockMyWay();}
             ApplyVolumeMultiplier();
             Plugin.Log($"[AudioMaster] Local volume multiplier set to {LocalVolumeMultiplier}", "info");
         }
@@ -1330,6 +1330,8 @@ namespace sPEAKer.Scripts
         {
             if (!Plugin.SoundEffectsEnabled) return;
             if (EffectsAudioSource == null || clip == null) return;
+            // A laser leaves the source at 0.2; every other effect plays at full volume.
+            EffectsAudioSource.volume = 1f;
             EffectsAudioSource.clip = clip;
             EffectsAudioSource.Play();
             Plugin.Log("[AudioMaster] Playing sound effect: " + clip.name, "info");
@@ -1341,8 +1343,7 @@ namespace sPEAKer.Scripts
             if (EffectsAudioSource == null) return;
             List<AudioClip> lasers = new List<AudioClip>() { SoundEffects.Laser1, SoundEffects.Laser2, SoundEffects.Laser3 };
             int laserIndex = UnityEngine.Random.Range(0, lasers.Count);
-            // The effects source is left at 0.2 after a laser plays; PlayFX does not reset the
-            // volume.
+            // Lasers play at 0.2; PlayFX sets the volume back for the other effects.
             EffectsAudioSource.volume = .2f;
             EffectsAudioSource.clip = lasers[laserIndex];
             EffectsAudioSource.Play();
@@ -1420,7 +1421,7 @@ namespace sPEAKer.Scripts
                     MixtapeAudioSource.Play();
                     sPEAKerUI.Instance.ShowToast(songName);
                     float whiteNoiseDuration = SoundEffects.WhiteNoise.length;
-                    StartCoroutine(FadeOut(whiteNoiseDuration / 2, whiteNoiseDuration / 4));
+                    StartCoroutine(FadeOut(whiteNoiseDuration * 3 / 4, whiteNoiseDuration / 4));
                 }
                 // Resets the paused time to 0 and keeps CurrentSongIndex unchanged when the song
                 // is missing, so the previous index stays current.

@@ -274,7 +274,7 @@ namespace sPEAKer.Scripts
 
   private void PrimaryUse()
   {
-    if (_isTurningOn) return;
+    if (_isTurningOn || _waitingForSyncBeforeTurnOn) return;
     
     // The prompt text doubles as state here: "START RADIO" means nothing is loaded yet, so the
     // press opens the URL input instead of toggling pause.
@@ -397,8 +397,8 @@ namespace sPEAKer.Scripts
       Plugin.Log("[Controller] After sync: sPEAKer is indeed off. Continuing with turn-on sequence.");
     }
 
-    // Set only after the sync wait, so presses during the wait are not blocked by this flag; the
-    // "..." prompt is the only cue shown then.
+    // Set only after the sync wait; during the wait _waitingForSyncBeforeTurnOn holds primary
+    // presses off, and the "..." prompt is the cue shown then.
     _isTurningOn = true;
     
     Netcode.Instance.SendPlayTurnOn();
@@ -462,7 +462,7 @@ namespace sPEAKer.Scripts
   private void ToggleYouTubeLoop()
   {
     // Radio loop flips between None and One; the local value changes at once on every client, but
-    // only the host broadcasts it.
+    // only the host broadcasts it: a client asks the host to.
     YouTubePlayer.YouTubeLoopState = YouTubePlayer.YouTubeLoopState == LoopState.None 
         ? LoopState.One 
         : LoopState.None;
@@ -470,6 +470,10 @@ namespace sPEAKer.Scripts
     if (PhotonNetwork.IsMasterClient)
     {
         Netcode.Instance.SendYouTubeLoopStateChange((int)YouTubePlayer.YouTubeLoopState);
+    }
+    else
+    {
+        Netcode.Instance.SendYouTubeLoopStateRequest((int)YouTubePlayer.YouTubeLoopState);
     }
     
     string msg = YouTubePlayer.YouTubeLoopState == LoopState.One ? "Looping CURRENT song" : "Loop is OFF";

@@ -1042,6 +1042,14 @@ namespace sPEAKer.Scripts
             }
         }
 
+        public void SendYouTubeLoopStateRequest(int loopState)
+        {
+            if (PhotonNetwork.IsConnectedAndReady)
+            {
+                _photonView.RPC("RPC_YouTubeLoopStateRequest", RpcTarget.MasterClient, loopState);
+            }
+        }
+
         public void RequestYouTubeSyncTime()
         {
             if (!PhotonNetwork.IsMasterClient && PhotonNetwork.IsConnectedAndReady)
@@ -1207,6 +1215,12 @@ namespace sPEAKer.Scripts
                 ytModuleCompatibility.HandleNetworkYouTubeLoopStateChange(loopState);
                 Plugin.Log($"[Netcode] YouTube loop state updated: {(LoopState)loopState}", "info");
             }
+        }
+
+        [PunRPC]
+        private void RPC_YouTubeLoopStateRequest(int loopState)
+        {
+            SendYouTubeLoopStateChange(loopState);
         }
 
         [PunRPC]

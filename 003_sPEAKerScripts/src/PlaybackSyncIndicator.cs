@@ -33,6 +33,7 @@ namespace sPEAKer.Scripts
         private TextMeshProUGUI iconText;
         private CanvasGroup canvasGroup;
         private Coroutine fadeOutCoroutine;
+        private Sprite circleSprite;
         
         private int totalClients = 0;
         private int readyClients = 0;
@@ -132,6 +133,9 @@ namespace sPEAKer.Scripts
                 return;
             }
 
+            // Without a canvas no UI was built, so there is nothing to update yet.
+            if (indicatorPanel == null) return;
+
             // Show indicator in multiplayer
             Show();
 
@@ -145,6 +149,9 @@ namespace sPEAKer.Scripts
                 fadeOutCoroutine = null;
             }
 
+            // The partial-progress branch shrinks and dims the icon; the others show it as built.
+            iconText.fontSize = 32;
+            iconText.color = Color.white;
             if (synced)
             {
                 fillImage.color = new Color(0.2f, 0.8f, 0.2f, 1f);
@@ -213,11 +220,12 @@ namespace sPEAKer.Scripts
         }
 
         /// <summary>
-        /// Each call builds a fresh 100x100 texture with a white disc of radius 50 on a clear
-        /// background.
+        /// The first call builds a 100x100 texture with a white disc of radius 50 on a clear
+        /// background; every rebuild of the UI shares its sprite.
         /// </summary>
         private Sprite CreateCircleSprite()
         {
+            if (circleSprite != null) return circleSprite;
             Texture2D texture = new Texture2D(100, 100);
             Vector2 center = new Vector2(50, 50);
             float radius = 50f;
@@ -232,7 +240,7 @@ namespace sPEAKer.Scripts
             }
             texture.Apply();
 
-            return Sprite.Create(texture, new Rect(0, 0, 100, 100), new Vector2(0.5f, 0.5f));
+            return circleSprite = Sprite.Create(texture, new Rect(0, 0, 100, 100), new Vector2(0.5f, 0.5f));
         }
     }
 }

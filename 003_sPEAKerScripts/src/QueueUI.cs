@@ -51,6 +51,8 @@ public class QueueUI : MenuWindow
     private TMP_FontAsset _queueFont;
 
     private Texture2D _gradientTexture;
+    private Sprite _gradientSprite;
+    private readonly Dictionary<Texture2D, Sprite> _artSprites = new Dictionary<Texture2D, Sprite>();
     private Sprite _whitePixelSprite;
 
     public static QueueUI Instance { get; private set; }
@@ -753,6 +755,8 @@ Use Ctrl, Shift and Alt combined with your Secondary (right click) for extended 
         // contentPanel until then, but _uiItems is cleared at once and holds only the new items.
         foreach (var item in _uiItems) Destroy(item);
         _uiItems.Clear();
+        // The texts of items destroyed by the last rebuild are gone now; they leave the font list.
+        _managedTextElements.RemoveAll(text => text == null);
 
         if (AudioMaster.SongQueue == null || AudioMaster.SongQueue.Count == 0)
         {
@@ -909,7 +913,10 @@ Use Ctrl, Shift and Alt combined with your Secondary (right click) for extended 
             maskRectTransform.anchoredPosition = Vector2.zero;
 
             var gradientMask = maskRectGO.AddComponent<Image>();
-            gradientMask.sprite = Sprite.Create(_gradientTexture, new Rect(0, 0, _gradientTexture.width, _gradientTexture.height), Vector2.one * 0.5f);
+            // One sprite for every item's mask, and one for each art texture, however often the
+            // queue is rebuilt.
+            if (_gradientSprite == null) _gradientSprite = Sprite.Create(_gradientTexture, new Rect(0, 0, _gradientTexture.width, _gradientTexture.height), Vector2.one * 0.5f);
+            gradientMask.sprite = _gradientSprite;
             gradientMask.type = Image.Type.Sliced;
 
             var mask = maskRectGO.AddComponent<Mask>();
@@ -925,8 +932,10 @@ Use Ctrl, Shift and Alt combined with your Secondary (right click) for extended 
             artRect.anchoredPosition = Vector2.zero;
 
             var artImage = artGO.AddComponent<Image>();
-            artImage.sprite = Sprite.Create(albumArtTexture,
-                new Rect(0, 0, albumArtTexture.width, albumArtTexture.height), Vector2.one * 0.5f);
+            if (!_artSprites.TryGetValue(albumArtTexture, out Sprite artSprite))
+                _artSprites[albumArtTexture] = artSprite = Sprite.Create(albumArtTexture,
+                    new Rect(0, 0, albumArtTexture.width, albumArtTexture.height), Vector2.one * 0.5f);
+            artImage.sprite = artSprite;
             artImage.preserveAspect = true;
             // Drawn partly transparent so that the art stays behind the title text visually.
             artImage.color = new Color(1f, 1f, 1f, 0.7f);

@@ -289,7 +289,8 @@ namespace sPEAKer.Scripts
         }
         private void DetectDesyncState()
         {
-            if (_currentState == ObserverState.Healthy)
+            // A recovery that got no answer is suspected again, so it is asked for again.
+            if (_currentState == ObserverState.Healthy || _currentState == ObserverState.Recovering)
             {
                 _currentState = ObserverState.SuspectedMissing;
                 _suspectedMissingStartTime = Time.time;
@@ -304,6 +305,10 @@ namespace sPEAKer.Scripts
                     Plugin.Log($"[The Observer] Controller has been missing for {timeSinceSuspected}s. We must recover.", "error");
                     TriggerRecovery();
                 }
+            }
+            else if (_currentState == ObserverState.ConfirmedMissing)
+            {
+                TriggerRecovery();
             }
         }
         private void TriggerRecovery()
@@ -527,6 +532,7 @@ namespace sPEAKer.Scripts
                 yield return null;
             }
             Destroy(flashObject);
+            Destroy(glowMat);
         }
         private void BroadcastExistenceState(bool exists)
         {

@@ -117,7 +117,7 @@ namespace sPEAKer.Scripts {
     }
 
     /// <summary>
-    /// The API is looked up once and then cached. Readiness is checked only on that first lookup.
+    /// The API is looked up and cached once it is ready; until then each call looks it up again.
     /// </summary>
     private bool EnsureAPIReady() {
       if (ytAPI == null) {
@@ -130,6 +130,7 @@ namespace sPEAKer.Scripts {
         // Additional check: if API exists but wasn't ready, try to initialize again
         if (!ytModuleCompatibility.IsModuleReady()) {
           Plugin.Log("[YouTubePlayer] ytModule not ready (missing binaries)", "error");
+          ytAPI = null;
           return false;
         }
       }
@@ -515,7 +516,9 @@ namespace sPEAKer.Scripts {
        var tracksToPreload = queueArray.Take(preloadCount).ToArray();
        Plugin.Log($"[YouTubePlayer] CLIENT: Preloading {tracksToPreload.Length} tracks");
        
-       yield return Client_DownloadSongs(tracksToPreload);
+       // In a coroutine of its own: a preload replaced by the next one still finishes its download
+       // and releases its hash.
+       yield return StartCoroutine(Client_DownloadSongs(tracksToPreload));
        
        preloadCoroutine = null;
     }
@@ -709,7 +712,7 @@ namespace sPEAKer.Scripts {
       var tracksToPreload = queueArray.Take(preloadCount).ToArray();
       Plugin.Log($"[YouTubePlayer] MASTER: Preloading {tracksToPreload.Length} tracks");
       
-      yield return Client_DownloadSongs(tracksToPreload);
+      yield return StartCoroutine(Client_DownloadSongs(tracksToPreload));
       preloadCoroutine = null;
     }
 

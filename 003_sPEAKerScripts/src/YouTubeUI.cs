@@ -11,6 +11,7 @@ namespace sPEAKer.Scripts
     {
         private bool _isInitialized = false;
         private bool _isVisible = false;
+        private bool _isFadingOut = false;
         private string _currentInput = "";
         /// <summary>
         /// Hosts are compared for exact equality after lower-casing. Any other subdomain is
@@ -33,6 +34,7 @@ namespace sPEAKer.Scripts
 
         // Daruma Font
         private Font _font;
+        private TMP_FontAsset _reloadedFont;
 
         private static readonly Color Background = new Color(0f, 0f, 0f, 0.7f);
         private static readonly Vector4 TextMargin = new Vector4(10f, 5f, 10f, 5f);
@@ -150,14 +152,15 @@ namespace sPEAKer.Scripts
             
             if (_font != null && _isInitialized)
             {
-                // A new TMP font asset is created for each element on every reload.
-                if (_urlInputField?.textComponent != null) _urlInputField.textComponent.font = TMP_FontAsset.CreateFontAsset(_font);
+                // One TMP font asset, made at the first reload, serves every element on every reload.
+                if (_reloadedFont == null) _reloadedFont = TMP_FontAsset.CreateFontAsset(_font);
+                if (_urlInputField?.textComponent != null) _urlInputField.textComponent.font = _reloadedFont;
                 
                 // Cast placeholder to TextMeshProUGUI to set font
-                if (_urlInputField?.placeholder is TextMeshProUGUI ph) ph.font = TMP_FontAsset.CreateFontAsset(_font);
+                if (_urlInputField?.placeholder is TextMeshProUGUI ph) ph.font = _reloadedFont;
                 
-                if (_statusText != null) _statusText.font = TMP_FontAsset.CreateFontAsset(_font);
-                if (_closeHintText != null) _closeHintText.font = TMP_FontAsset.CreateFontAsset(_font);
+                if (_statusText != null) _statusText.font = _reloadedFont;
+                if (_closeHintText != null) _closeHintText.font = _reloadedFont;
                 
                 Plugin.Log("[YouTubeUI] Successfully applied font to UI elements on reload.", "info");
             }
@@ -323,8 +326,9 @@ namespace sPEAKer.Scripts
 
         public void Hide()
         {
-            if (_isVisible)
+            if (_isVisible && !_isFadingOut)
             {
+                _isFadingOut = true;
                 StartCoroutine(FadeOut());
             }
         }
@@ -358,6 +362,8 @@ namespace sPEAKer.Scripts
 
         private void TryPlayURL()
         {
+            // A submit while the overlay fades out has already been sent.
+            if (_isFadingOut) return;
             if (IsValidYouTubeURL(_currentInput))
             {
                 Plugin.Log($"[YouTubeUI] Submitting URL: {_currentInput}", "info");
@@ -439,6 +445,7 @@ namespace sPEAKer.Scripts
                 yield return null;
             }
             _canvasGroup.alpha = 0f;
+            _isFadingOut = false;
             // The panel is deactivated only after the fade, so it stays visible while fading out.
             SetVisible(false);
         }

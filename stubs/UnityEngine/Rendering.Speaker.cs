@@ -152,13 +152,14 @@ namespace UnityEngine
 
     public partial class Sprite : Object
     {
+        public Texture2D texture { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
             if (rect.x < 0 || rect.y < 0 || rect.x + rect.width > texture.width || rect.y + rect.height > texture.height)
                 throw new ArgumentException("Could not create sprite: the rect lies outside the texture");
-            return new Sprite { name = texture.name };
+            return new Sprite { name = texture.name, texture = texture };
         }
     }
 

@@ -12,6 +12,7 @@ public static class LocalVolumeSlider
 {
     private static AudioLevelSlider? speakerSlider;
     private static KickButton? speakerKickButton;
+    private static Sprite? customCrownSprite;
 
     private const string SPEAKER_ID = "sPEAKer Volume";
 
@@ -76,7 +77,8 @@ public static class LocalVolumeSlider
         {
             speakerSlider.crown.SetActive(true);
 
-            Texture2D iconTexture = Plugin.Bundle.LoadAsset<Texture2D>("secondCrown");
+            // The crown is loaded and made once; later refreshes reuse its sprite.
+            Texture2D iconTexture = customCrownSprite != null ? customCrownSprite.texture : Plugin.Bundle.LoadAsset<Texture2D>("secondCrown");
 
             if (iconTexture == null)
             {
@@ -85,7 +87,7 @@ public static class LocalVolumeSlider
             else
             {
                 // Assumes a 128x128 texture; the pivot is given in pixels, so 64,64 is its centre.
-                var customCrownSprite = Sprite.Create(iconTexture,
+                if (customCrownSprite == null) customCrownSprite = Sprite.Create(iconTexture,
                     new Rect(0, 0, 128, 128),
                     new Vector2(64, 64),
                     12.5f);
