@@ -39,8 +39,8 @@ namespace PersonalWardrobe
 
             if (!File.Exists(Plugin.loadoutsPath)) // Checks if the loadouts file exists.
             {
-                Wardrobe wardrobe = new Wardrobe();
-                File.WriteAllText(Plugin.loadoutsPath, JsonConvert.SerializeObject(wardrobe, Formatting.Indented)); // Writes the default wardrobe to the file.
+                Wardrobe defaultWardrobe = new Wardrobe();
+                File.WriteAllText(Plugin.loadoutsPath, JsonConvert.SerializeObject(defaultWardrobe, Formatting.Indented)); // Writes the default wardrobe to the file.
                 Plugin.Log.LogInfo("Created a default wardrobe file.");
             }
 

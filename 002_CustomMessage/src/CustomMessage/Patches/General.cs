@@ -7,7 +7,7 @@ namespace CustomMessage.Patches
 {
     internal class General
     {
-	    private static string current = "";
+	    private static string currentMessage = "";
 		[HarmonyPatch(typeof(DevMessageUI), nameof(DevMessageUI.Start))]
 		[HarmonyPrefix]
 		private static bool Start(DevMessageUI __instance)
@@ -15,7 +15,7 @@ namespace CustomMessage.Patches
 			String[] messages = CustomMessages.Instance.MessagesConfig.Value.Split(',');
 			// The upper bound is exclusive, so any index is valid; an empty setting still yields
 			// one empty entry.
-			current = messages[UnityEngine.Random.RandomRangeInt(0, messages.Length)];
+			currentMessage = messages[UnityEngine.Random.RandomRangeInt(0, messages.Length)];
 			// Returning false skips the game's own Start entirely.
 			return false;
 		}
@@ -28,7 +28,7 @@ namespace CustomMessage.Patches
 			__instance.parent.SetActive(true);
 			foreach (TextMeshProUGUI text in __instance.texts)
 			{
-				text.text = current;
+				text.text = currentMessage;
 			}
 
 			return false;
