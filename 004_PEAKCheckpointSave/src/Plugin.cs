@@ -77,8 +77,8 @@ namespace PEAK_Checkpoint_Save
         private TextMeshProUGUI? _messageTMP;
         private float _messageHideTime = 0f;
         
-        internal static float RecentlyLoaded = 0f;
-        internal static float RecentlyLitCampfire = 0f;
+        internal static float LoadCooldownUntil = 0f;
+        internal static float CampfireSaveCooldownUntil = 0f;
 
         private int loadedSaveFile = 0;
 
@@ -103,12 +103,12 @@ namespace PEAK_Checkpoint_Save
 
                 Instance.loadedSaveFileThisRound = true;
 
-                if (RecentlyLitCampfire > Time.time)
+                if (CampfireSaveCooldownUntil > Time.time)
                 {
                     return;
                 }
 
-                RecentlyLitCampfire = Time.time + 60f;
+                CampfireSaveCooldownUntil = Time.time + 60f;
 
                 if (Plugin.Instance == null)
                 {
@@ -482,7 +482,7 @@ namespace PEAK_Checkpoint_Save
                 {
                     cachedPlayer = p;
                     Logger.LogInfo("[Checkpoint_Save] Local Player via PhotonView.IsMine found.");
-                    return (Player?)cachedPlayer;
+                    return cachedPlayer;
                 }
             }
             
@@ -492,7 +492,7 @@ namespace PEAK_Checkpoint_Save
                 Logger.LogWarning("[Checkpoint_Save] Local Player randomised (used first Player).");
             }
 
-            return (Player?)cachedPlayer;
+            return cachedPlayer;
         }
 
         private string? GetPlayerSaveFile(string userId)
@@ -540,13 +540,12 @@ namespace PEAK_Checkpoint_Save
              LoadingScreen(true, Color.cyan);
              if (!PhotonNetwork.OfflineMode)
              {
-                 pv.RPC("RPC_Loadingscreen", RpcTarget.Others, "true", Convert.ToString($"{Color.cyan.r},{Color.cyan.g},{Color.cyan.b}"), "Loading savegame...");
+                 pv.RPC("RPC_Loadingscreen", RpcTarget.Others, "true", $"{Color.cyan.r},{Color.cyan.g},{Color.cyan.b}", "Loading savegame...");
              }
 
              for (int i = 0; i < 30; i++) yield return null;
  
-             Segment targetSegment = data.segment;
-             switch (targetSegment)
+             switch (data.segment)
              {
                  case Segment.BeachA:
                      pv.RPC("RPC_RequestFalldamageProtection", RpcTarget.All);
@@ -800,7 +799,7 @@ namespace PEAK_Checkpoint_Save
             LoadingScreen(false, Color.cyan);
             if (!PhotonNetwork.OfflineMode)
             {
-                pv.RPC("RPC_Loadingscreen", RpcTarget.Others, "false", Convert.ToString($"{Color.cyan.r},{Color.cyan.g},{Color.cyan.b}"), "null");
+                pv.RPC("RPC_Loadingscreen", RpcTarget.Others, "false", $"{Color.cyan.r},{Color.cyan.g},{Color.cyan.b}", "null");
 
                 // The one-time load deletes the coop saves only once every player's has been read.
                 if (configOnetimeLoad.Value)
@@ -886,7 +885,7 @@ namespace PEAK_Checkpoint_Save
                 foreach (var state in data.inventoryItemStates)
                 {
                     if (state == null) continue;
-                    if (!AddItemToInventory_GetSlot(player, state.itemId, out ItemSlot createdSlot)) continue;
+                    if (!TryAddItemToInventory(player, state.itemId, out ItemSlot createdSlot)) continue;
                     if (createdSlot == null) continue;
 
                     var inst = createdSlot.data;
@@ -896,10 +895,10 @@ namespace PEAK_Checkpoint_Save
                     {
                         foreach (var kv in state.values)
                         {
-                            if (!TryGetKey(kv.Key, out DataEntryKey keyEnum)) continue;
+                            if (!TryGetKey(kv.Key, out DataEntryKey entryKey)) continue;
                             var saved = kv.Value;
                             if (saved == null) continue;
-                            if (!TrySetOrCreateEntry(inst, keyEnum, saved.type, saved.value))
+                            if (!TrySetOrCreateEntry(inst, entryKey, saved.type, saved.value))
                                 Logger.LogInfo($"[Checkpoint_Save] Load: could not apply '{kv.Key}' for item {state.itemId}");
                         }
                     }
@@ -938,10 +937,10 @@ namespace PEAK_Checkpoint_Save
                 {
                     foreach (var kv in state.values)
                     {
-                        if (!TryGetKey(kv.Key, out DataEntryKey keyDataEntryKey)) continue;
+                        if (!TryGetKey(kv.Key, out DataEntryKey entryKey)) continue;
                         var saved = kv.Value;
                         if (saved == null) continue;
-                        TrySetOrCreateEntry(bpInst, keyDataEntryKey, saved.type, saved.value);
+                        TrySetOrCreateEntry(bpInst, entryKey, saved.type, saved.value);
                     }
                 }
             }
@@ -958,7 +957,7 @@ namespace PEAK_Checkpoint_Save
                 return null;
 
             BackpackData bp = null;
-            DataEntryKey key = (DataEntryKey)7;
+            DataEntryKey key = DataEntryKey.BackpackData;
 
             if (!slot.data.TryGetDataEntry<BackpackData>(key, out bp) || bp == null)
             {
@@ -1095,10 +1094,10 @@ namespace PEAK_Checkpoint_Save
             {
                 if (v is float f) { value = f; return true; }
                 if (v is double d) { value = (float)d; return true; }
-                if (v is int i) { value = (float)i; return true; }
-                if (v is long l) { value = (float)l; return true; }
-                if (v is short s) { value = (float)s; return true; }
-                if (v is byte b) { value = (float)b; return true; }
+                if (v is int i) { value = i; return true; }
+                if (v is long l) { value = l; return true; }
+                if (v is short s) { value = s; return true; }
+                if (v is byte b) { value = b; return true; }
                 value = Convert.ToSingle(v);
                 return true;
             }
@@ -1133,7 +1132,7 @@ namespace PEAK_Checkpoint_Save
             return false;
         }
         
-        private bool AddItemToInventory_GetSlot(Player player, ushort itemId, out ItemSlot createdSlot)
+        private bool TryAddItemToInventory(Player player, ushort itemId, out ItemSlot createdSlot)
         {
             createdSlot = null!;
             if (player == null) return false;
@@ -1266,8 +1265,6 @@ namespace PEAK_Checkpoint_Save
 
         private void ResetLootObjectGeneric(MonoBehaviour obj, string[] methodNames)
         {
-            var t = obj.GetType();
-            
             TrySetBoolFieldOrProp(obj, "opened", false);
             TrySetBoolFieldOrProp(obj, "isOpened", false);
             TrySetBoolFieldOrProp(obj, "hasOpened", false);
@@ -1897,7 +1894,7 @@ namespace PEAK_Checkpoint_Save
 
                             File.WriteAllText(filename!, JsonConvert.SerializeObject(playerData, Formatting.Indented));
                             ShowMessage("Saved game progress", Color.green, 4f);
-                            pv.RPC("RPC_SendMessage", RpcTarget.Others, "Saved game progress", Convert.ToString($"{Color.green.r},{Color.green.g},{Color.green.b}"), "4");
+                            pv.RPC("RPC_SendMessage", RpcTarget.Others, "Saved game progress", $"{Color.green.r},{Color.green.g},{Color.green.b}", "4");
                             Logger.LogInfo($"[Checkpoint_Save] Position + inventory saved. Pos: {pos} Scene: {scene}, Items: {items.Count}");
                         }
                     }
@@ -1941,10 +1938,10 @@ namespace PEAK_Checkpoint_Save
                     Logger.LogError("[Checkpoint_Save] Tried to load again in one round!");
                     return;
                 }
-                if (RecentlyLoaded > Time.time)
+                if (LoadCooldownUntil > Time.time)
                 {
-                    string plural = RecentlyLoaded - Time.time > 1f ? "seconds" : "second";   
-                    ShowMessage($"Please wait {Convert.ToInt32(RecentlyLoaded - Time.time)} {plural} before loading again.", Color.red, 3f);
+                    string plural = LoadCooldownUntil - Time.time > 1f ? "seconds" : "second";   
+                    ShowMessage($"Please wait {Convert.ToInt32(LoadCooldownUntil - Time.time)} {plural} before loading again.", Color.red, 3f);
                     return;
                 }
                 string file = null!;
@@ -1973,15 +1970,15 @@ namespace PEAK_Checkpoint_Save
                 StartCoroutine(LoadInventoryDelayed());
 
                 ShowMessage("Save game loaded!", Color.cyan, 4f);
-                RecentlyLoaded = Time.time + 15f;
-                RecentlyLitCampfire = Time.time - 1f;
+                LoadCooldownUntil = Time.time + 15f;
+                CampfireSaveCooldownUntil = Time.time - 1f;
                 loadedSaveFileThisRound = true;
             }
             catch (Exception ex)
             {
                 ShowMessage("Error while loading save file!", Color.red, 5f);
                 Logger.LogError($"[Checkpoint_Save] Error while loading save file: {ex}");
-                RecentlyLoaded = Time.time - 1f;
+                LoadCooldownUntil = Time.time - 1f;
             }
         }
         
@@ -2016,10 +2013,10 @@ namespace PEAK_Checkpoint_Save
                     Logger.LogError("[Checkpoint_Save] Tried to load again in one round!");
                     return;
                 }
-                if (RecentlyLoaded > Time.time)
+                if (LoadCooldownUntil > Time.time)
                 {
-                    string plural = RecentlyLoaded - Time.time > 1f ? "seconds" : "second";   
-                    ShowMessage($"Please wait {Convert.ToInt32(RecentlyLoaded - Time.time)} {plural} before loading again.", Color.red, 3f);
+                    string plural = LoadCooldownUntil - Time.time > 1f ? "seconds" : "second";   
+                    ShowMessage($"Please wait {Convert.ToInt32(LoadCooldownUntil - Time.time)} {plural} before loading again.", Color.red, 3f);
                     return;
                 }
 
@@ -2048,16 +2045,16 @@ namespace PEAK_Checkpoint_Save
                 StartCoroutine(LoadInventoryDelayed());
 
                 ShowMessage("Save game loaded!", Color.cyan, 4f);
-                pv.RPC("RPC_SendMessage", RpcTarget.Others, "Save game loaded!", Convert.ToString($"{Color.cyan.r},{Color.cyan.g},{Color.cyan.b}"), "4");
-                RecentlyLoaded = Time.time + 15f;
-                RecentlyLitCampfire = Time.time - 1f;
+                pv.RPC("RPC_SendMessage", RpcTarget.Others, "Save game loaded!", $"{Color.cyan.r},{Color.cyan.g},{Color.cyan.b}", "4");
+                LoadCooldownUntil = Time.time + 15f;
+                CampfireSaveCooldownUntil = Time.time - 1f;
                 loadedSaveFileThisRound = true;
             }
             catch (Exception ex)
             {
                 ShowMessage("Error while loading save file!", Color.red, 5f);
                 Logger.LogError($"[Checkpoint_Save] Error while loading save file: {ex}");
-                RecentlyLoaded = Time.time - 1f;
+                LoadCooldownUntil = Time.time - 1f;
             }
         }
 
@@ -2068,7 +2065,7 @@ namespace PEAK_Checkpoint_Save
             if (PhotonNetwork.IsMasterClient)
             {
                 SavePlayerCoop();
-                RecentlyLitCampfire = Time.time + 60f;
+                CampfireSaveCooldownUntil = Time.time + 60f;
                 loadedSaveFileThisRound = true;
             }
         }
@@ -2078,7 +2075,7 @@ namespace PEAK_Checkpoint_Save
         {
             if (!PhotonNetwork.IsMasterClient)
             {
-                RecentlyLitCampfire = Time.time + 60f;
+                CampfireSaveCooldownUntil = Time.time + 60f;
             }
         }
         
@@ -2092,16 +2089,16 @@ namespace PEAK_Checkpoint_Save
         [PunRPC]
         public void RPC_SendMessage(string message, string color, string time)
         {
-            string[] colorString = color.Split(',');
-            Color c = new Color(Convert.ToSingle(colorString[0]), Convert.ToSingle(colorString[1]), Convert.ToSingle(colorString[2]));
+            string[] colorParts = color.Split(',');
+            Color c = new Color(Convert.ToSingle(colorParts[0]), Convert.ToSingle(colorParts[1]), Convert.ToSingle(colorParts[2]));
             ShowMessage(message, c, Convert.ToSingle(time));
         }
 
         [PunRPC]
         public void RPC_Loadingscreen(string enableLoadingScreen, string color, string message)
         {
-            string[] colorString = color.Split(',');
-            Color c = new Color(Convert.ToSingle(colorString[0]), Convert.ToSingle(colorString[1]), Convert.ToSingle(colorString[2]));
+            string[] colorParts = color.Split(',');
+            Color c = new Color(Convert.ToSingle(colorParts[0]), Convert.ToSingle(colorParts[1]), Convert.ToSingle(colorParts[2]));
             LoadingScreen(Convert.ToBoolean(enableLoadingScreen), c, message);
         }
 
