@@ -116,14 +116,14 @@ namespace sPEAKer.Scripts
 
         private void InitializeAudioSources()
         {
-            AnimationCurve customCurve = new AnimationCurve();
-            customCurve.AddKey(0, 1f);
-            customCurve.AddKey(0.25f, 0.85f);
-            customCurve.AddKey(0.6f, 0.2f);
-            customCurve.AddKey(1, 0f);
-            for (int i = 0; i < customCurve.length; i++)
+            AnimationCurve rolloffCurve = new AnimationCurve();
+            rolloffCurve.AddKey(0, 1f);
+            rolloffCurve.AddKey(0.25f, 0.85f);
+            rolloffCurve.AddKey(0.6f, 0.2f);
+            rolloffCurve.AddKey(1, 0f);
+            for (int i = 0; i < rolloffCurve.length; i++)
             {
-                customCurve.SmoothTangents(i, 0f);
+                rolloffCurve.SmoothTangents(i, 0f);
             }
 
             if (MixtapeAudioSource == null)
@@ -141,7 +141,7 @@ namespace sPEAKer.Scripts
                     MixtapeAudioSource.dopplerLevel = 0.1f;
                     MixtapeAudioSource.spatialize = true;
                     MixtapeAudioSource.rolloffMode = AudioRolloffMode.Custom;
-                    MixtapeAudioSource.SetCustomCurve(AudioSourceCurveType.CustomRolloff, customCurve);
+                    MixtapeAudioSource.SetCustomCurve(AudioSourceCurveType.CustomRolloff, rolloffCurve);
                 }
                 else
                 {
@@ -188,7 +188,7 @@ namespace sPEAKer.Scripts
                     YouTubeAudioSource.dopplerLevel = 0.1f;
                     YouTubeAudioSource.spatialize = true;
                     YouTubeAudioSource.rolloffMode = AudioRolloffMode.Custom;
-                    YouTubeAudioSource.SetCustomCurve(AudioSourceCurveType.CustomRolloff, customCurve);
+                    YouTubeAudioSource.SetCustomCurve(AudioSourceCurveType.CustomRolloff, rolloffCurve);
                 }
                 else
                 {
@@ -205,14 +205,14 @@ namespace sPEAKer.Scripts
 
             LoadOrCreateHashCache();
 
-            // SHOW LOADING UI IMMEDIATELY - Users will see this right away!
+            // Show the loading UI before anything loads.
             sPEAKerUI.Instance.ShowLoading("Initializing sPEAKer...");
 
             // Folder audio is loaded before bundle audio, so user and mod songs occupy the lowest
             // indices and the demo song, if loaded, comes after them.
             await LoadFolderAudio();
 
-            // UPDATE TO SHOW BUNDLE LOADING PROGRESS
+            // Loading phase: bundle audio.
             sPEAKerUI.Instance.ShowLoading("Loading bundle audio...");
 
             await LoadBundleAudio();
@@ -286,11 +286,11 @@ namespace sPEAKer.Scripts
 
             Plugin.Log("[AudioMaster] Bundle is now available, proceeding with loading...", "info");
 
-            // STEP 1: Load ALL assets from bundle at once - FAST!
+            // Read every asset name in the bundle.
             string[] allAssets = Plugin.Bundle.GetAllAssetNames();
             Plugin.Log($"[AudioMaster] Total assets in bundle: {allAssets.Length}", "info");
 
-            // STEP 2: Separate JBL and Laser effects for SoundEffects dictionary
+            // Hand the JBL and laser effects to SoundEffects.
             string[] jblFX = allAssets.Where(asset => asset.Contains("jbl_fx") && asset.EndsWith(".ogg")).ToArray();
             foreach (string fx in jblFX)
             {
@@ -314,7 +314,7 @@ namespace sPEAKer.Scripts
                 SoundEffects.SetClip("whitenoise", whiteNoiseClip);
             }
 
-            // STEP 3: Load the portal audio file from bundle
+            // Load the portal demo song from the bundle.
             if (Plugin.LoadDemoSong)
             {
                 AudioClip demoClip = Plugin.Bundle.LoadAsset<AudioClip>("assets/speaker audio/portal.ogg");
@@ -351,7 +351,7 @@ namespace sPEAKer.Scripts
             List<string> foldersToProcess = new List<string>();
             string finalUserPath = "";
 
-            // 1. Determine and prepare the user-configured path.
+            // Determine and prepare the user-configured path.
             try
             {
                 string configuredPath = Plugin.ExternalAudioFolderPath;
@@ -390,7 +390,7 @@ namespace sPEAKer.Scripts
                 Plugin.Log($"[AudioMaster] Failed to create or access the final user path '{finalUserPath}'. Error: {ex.Message}", "error");
             }
 
-            // 2. Recursively scan the BepInEx/plugins folder for any subdirectories.
+            // Recursively scan the BepInEx/plugins folder for any subdirectories.
             string pluginsPath = Paths.PluginPath;
             if (Directory.Exists(pluginsPath))
             {
@@ -412,14 +412,14 @@ namespace sPEAKer.Scripts
 
             Plugin.Log($"[AudioMaster] Total unique folders to process: {foldersToProcess.Count}", "info");
 
-            // 3. Process all collected folder paths without code duplication.
+            // Process every collected folder.
             foreach (string folderPath in foldersToProcess)
             {
                 await ProcessFolderForAudio(folderPath);
             }
         }
 
-        private async Task ProcessAudioFolder(string folderPath)
+        private async Task LoadLooseFilesAsSongs(string folderPath)
         {
             Plugin.Log($"[AudioMaster] Processing loose audio files in: {folderPath}", "info");
 
@@ -539,7 +539,7 @@ namespace sPEAKer.Scripts
             }
             else if (hasLooseAudio)
             {
-                await ProcessAudioFolder(folderPath);
+                await LoadLooseFilesAsSongs(folderPath);
             }
 
             // Every subfolder is treated as its own mixtape.
@@ -592,7 +592,7 @@ namespace sPEAKer.Scripts
                 }
             }
 
-            // --- ROBUST ICON LOADING FOR LOCAL FILES ---
+            // --- ICON LOADING FOR LOCAL FILES ---
             string iconPath = Path.Combine(mixtapePath, "icon.png");
             Plugin.Log($"[AudioMaster] Checking for icon at path: {iconPath}", "info");
 
@@ -658,7 +658,7 @@ namespace sPEAKer.Scripts
                     Plugin.Log($"[AudioMaster] Exception loading icon for mixtape {mixtapeName}: {ex.Message}", "error");
                 }
             }
-            // --- END ROBUST ICON LOADING ---
+            // --- END ICON LOADING ---
 
             List<string> searchPatterns = new List<string> { "*.ogg" };
             if (Plugin.ExtendedFormatSupport)
@@ -835,7 +835,7 @@ namespace sPEAKer.Scripts
                 sPEAKerUI.Instance.UpdateLoadingPhase($"Loading {mixtape.Name}...");
             }
 
-            // --- ROBUST ICON LOADING FOR LOOSE FILES ---
+            // --- ICON LOADING FOR LOOSE FILES ---
             string iconPath = Path.Combine(folderPath, "icon.png");
             if (File.Exists(iconPath))
             {
@@ -871,7 +871,7 @@ namespace sPEAKer.Scripts
                     Plugin.Log($"[AudioMaster] Exception loading icon for loose files mixtape {folderName}: {ex.Message}", "error");
                 }
             }
-            // --- END ICON CHECK ---
+            // --- END ICON LOADING ---
 
             // Add processed files to prevent duplicate loading
             _processedFilePaths.AddRange(audioFiles.Select(NormalizePath));
@@ -980,7 +980,7 @@ namespace sPEAKer.Scripts
 
                 _cacheMisses++;
                 string fileName = Path.GetFileName(filePath);
-                string uniqueId = $"{fileName}|{size}";
+                string hashInput = $"{fileName}|{size}";
 
                 using (SHA256 sha256 = SHA256.Create())
                 {
@@ -988,7 +988,7 @@ namespace sPEAKer.Scripts
                     // contents, so two files with the same name and size in different folders
                     // produce the same hash and the later one overwrites the earlier in
                     // SongHashToIndex.
-                    byte[] hashBytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(uniqueId));
+                    byte[] hashBytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(hashInput));
                     // Keeps the first 12 Base64 characters of the 32-byte digest, which is 72 bits
                     // of the hash; peers compare these strings to match songs across machines.
                     string newHash = Convert.ToBase64String(hashBytes).Substring(0, 12);
@@ -1021,9 +1021,10 @@ namespace sPEAKer.Scripts
                 {
                     string jsonContent = File.ReadAllText(_cachePath);
                     var loadedCache = Newtonsoft.Json.JsonConvert.DeserializeObject<FileHashCache>(jsonContent);
-                    // Both Version and AlgorithmVersion must equal HASH_ALGORITHM_VERSION; a
-                    // mismatch in either discards every cached hash so they are all recomputed.
-                    if (loadedCache != null && loadedCache.Version == HASH_ALGORITHM_VERSION && loadedCache.AlgorithmVersion == HASH_ALGORITHM_VERSION)
+                    // Version must equal FileHashCache.CurrentVersion and AlgorithmVersion
+                    // HASH_ALGORITHM_VERSION; a mismatch in either discards every cached hash so
+                    // they are all recomputed.
+                    if (loadedCache != null && loadedCache.Version == FileHashCache.CurrentVersion && loadedCache.AlgorithmVersion == HASH_ALGORITHM_VERSION)
                     {
                         _fileHashCache = loadedCache;
                         Plugin.Log($"[Cache] Successfully loaded {_fileHashCache.Hashes.Count} hashes from cache (Algo v{HASH_ALGORITHM_VERSION}).", "info");

@@ -56,7 +56,7 @@ namespace sPEAKer.Scripts
         public float polyPulseSensitivity = 10.0f;
         public float polyGlowBoost = 0.5f;
         private float polyBaseTime = 0f;
-        private float bpmEstimator = 0f;
+        private float avgKickEnergy = 0f;
         
         // --- IDs ---
         private static readonly int OrbsID = Shader.PropertyToID("_Orbs");
@@ -187,7 +187,7 @@ namespace sPEAKer.Scripts
         void UpdateOrbs()
         {
             // Base radii in pixels, scaled against a height of 540
-            int[] bR = new int[]{45, 55, 40, 60, 50, 45, 55, 48};
+            int[] baseRadii = new int[]{45, 55, 40, 60, 50, 45, 55, 48};
 
             if (displayMat == null)
             {
@@ -201,7 +201,7 @@ namespace sPEAKer.Scripts
                     initBase[0] = new Vector4(120f / 540f, 0f, 0f, 0f);
                     for (int i = 0; i < 8; i++)
                     {
-                        initBase[i + 1] = new Vector4(bR[i] / 540f, 0f, 0f, 0f);
+                        initBase[i + 1] = new Vector4(baseRadii[i] / 540f, 0f, 0f, 0f);
                     }
                     displayMat.SetVectorArray("_BaseRadius", initBase);
                 }
@@ -214,9 +214,9 @@ namespace sPEAKer.Scripts
             float coreRaw = (spectrumData[0] + spectrumData[1] + spectrumData[2] + spectrumData[3]) / 4f;
             circleSmoothed[0] = Mathf.Lerp(circleSmoothed[0], coreRaw, smoothing);
             // The core radius stays between 120 and 600 px (600 / 540 = 1.11 of the height).
-            float coreMod = Mathf.Clamp(120f + (circleSmoothed[0] * 2500f * orbIntensity), 120f, 600f); 
+            float coreRadiusPx = Mathf.Clamp(120f + (circleSmoothed[0] * 2500f * orbIntensity), 120f, 600f); 
             
-            orbData[0] = new Vector4(0.5f, 0.5f, coreMod / 540f, 0f);
+            orbData[0] = new Vector4(0.5f, 0.5f, coreRadiusPx / 540f, 0f);
             orbColors[0] = new Color(1.0f, 0.3f, 0.2f);
 
             for (int i = 0; i < 8; i++)
@@ -230,8 +230,8 @@ namespace sPEAKer.Scripts
                 float raw = spectrumData[idx];
                 
                 // Per-satellite sensitivity multipliers (3.0x up to 11.75x)
-                float cellMult = 3f + (i / 8f) * 10f;
-                raw *= cellMult;
+                float satelliteGain = 3f + (i / 8f) * 10f;
+                raw *= satelliteGain;
 
                 circleSmoothed[i + 1] = Mathf.Lerp(circleSmoothed[i + 1], raw, smoothing);
 
@@ -263,8 +263,8 @@ namespace sPEAKer.Scripts
                 float shaderY = (270f + satellitePositions[i].y) / 540f;
                 
                 // A satellite never shrinks below its base radius and never grows past 300 px.
-                float sMod = Mathf.Clamp(bR[i] + (circleSmoothed[i + 1] * 1200f * orbIntensity), (float)bR[i], 300f); 
-                float shaderR = sMod / 540f;
+                float satelliteRadiusPx = Mathf.Clamp(baseRadii[i] + (circleSmoothed[i + 1] * 1200f * orbIntensity), baseRadii[i], 300f); 
+                float shaderR = satelliteRadiusPx / 540f;
 
                 orbData[i + 1] = new Vector4(shaderX, shaderY, shaderR, 0f);
 
@@ -291,9 +291,9 @@ namespace sPEAKer.Scripts
             audioSource.GetSpectrumData(spectrumData, 0, FFTWindow.Blackman);
 
             // Bass: bins 0-1
-            float kickSum = (spectrumData[0] + spectrumData[1]) / 2f;
+            float kickAvg = (spectrumData[0] + spectrumData[1]) / 2f;
             
-            float kickRaw = kickSum * 0.7f; 
+            float kickRaw = kickAvg * 0.7f; 
 
             // Mid: bins 8-9
             float midRaw = (spectrumData[8] + spectrumData[9]) / 2f;
@@ -307,24 +307,21 @@ namespace sPEAKer.Scripts
             float attackSpeed = 0.25f;
             float decaySpeed = smoothing;
 
-            float kickTarget = kickRaw; 
             // The kick envelope jumps up instantly and glides down 10% of the gap per frame.
-            if (kickTarget > bassImpact) {
-                bassImpact = kickTarget; 
+            if (kickRaw > bassImpact) {
+                bassImpact = kickRaw; 
             }
             else {
-                bassImpact = Mathf.Lerp(bassImpact, kickTarget, 0.1f); // Glide-down envelope
+                bassImpact = Mathf.Lerp(bassImpact, kickRaw, 0.1f); // Glide-down envelope
             }
 
-            float midTarget = midRaw;
-            smoothMid = midTarget > smoothMid 
-                ? Mathf.Lerp(smoothMid, midTarget, attackSpeed) 
-                : Mathf.Lerp(smoothMid, midTarget, decaySpeed);
+            smoothMid = midRaw > smoothMid 
+                ? Mathf.Lerp(smoothMid, midRaw, attackSpeed) 
+                : Mathf.Lerp(smoothMid, midRaw, decaySpeed);
 
-            float meanTarget = meanRaw;
-            smoothMean = meanTarget > smoothMean 
-                ? Mathf.Lerp(smoothMean, meanTarget, attackSpeed) 
-                : Mathf.Lerp(smoothMean, meanTarget, decaySpeed);
+            smoothMean = meanRaw > smoothMean 
+                ? Mathf.Lerp(smoothMean, meanRaw, attackSpeed) 
+                : Mathf.Lerp(smoothMean, meanRaw, decaySpeed);
 
             displayMat.SetFloat("_BassFreq", bassImpact * 25.0f * orbIntensity);
             displayMat.SetFloat("_MidFreq", smoothMid * 35.0f * orbIntensity);
@@ -391,11 +388,11 @@ namespace sPEAKer.Scripts
             heartbeatAlpha = Mathf.Clamp01(heartbeatAlpha);
 
             // Slow moving average of the kick energy
-            bpmEstimator = Mathf.Lerp(bpmEstimator, kickEnergy, 0.005f);
+            avgKickEnergy = Mathf.Lerp(avgKickEnergy, kickEnergy, 0.005f);
             
             // With a silent estimator the speed is 0.7 per second. Each 0.1 of averaged kick
             // energy adds 1.0.
-            float dynamicSpeed = (0.28f + bpmEstimator * 4.0f) * 2.5f; 
+            float dynamicSpeed = (0.28f + avgKickEnergy * 4.0f) * 2.5f; 
             polyBaseTime += dynamicSpeed * Time.deltaTime;
 
             displayMat.SetFloat("_AspectRatio", aspect);

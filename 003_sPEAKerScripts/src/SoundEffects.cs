@@ -24,9 +24,9 @@ namespace sPEAKer.Scripts
         {
             // Lowercases and strips spaces, so "Party Off", "PARTYOFF" and "partyoff" all map to
             // PartyOff.
-            var filename1 = filename.ToLower().Replace(" ", "");
+            var key = filename.ToLower().Replace(" ", "");
             // Names that match no case are ignored; a repeated name replaces the earlier clip.
-            switch (filename1)
+            switch (key)
             {
                 // File names differ from property names here: "connected" sets Paired and
                 // "connecting" sets Pairing.
