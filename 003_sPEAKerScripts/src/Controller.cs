@@ -329,15 +329,14 @@ namespace sPEAKer.Scripts
   {
     if (AudioMaster.MixtapeAudioSource == null) return;
 
-    InputScheme used = InputHandler.GetCurrentUsedInputScheme();
+    InputScheme inputScheme = InputHandler.GetCurrentUsedInputScheme();
     // Gamepad scrolling reports continuously, so it uses a tenth of the mouse step: 0.005 against
     // 0.05. Twenty mouse notches move the volume from 0 to 1.
-    float step = used == InputScheme.Gamepad ? 0.005f : VolumeStep;
+    float step = inputScheme == InputScheme.Gamepad ? 0.005f : VolumeStep;
 
     // The new value is based on the network volume, not the local source, so every client steps
     // from the same base.
-    float current = AudioMaster.NetworkVolume;
-    float newVol = current;
+    float newVol = AudioMaster.NetworkVolume;
     if (scrollAmount > 0f) newVol += step;
     else if (scrollAmount < 0f) newVol -= step;
 
@@ -647,7 +646,7 @@ namespace sPEAKer.Scripts
     }
   }
 
-  private void PlayCurrentSound()
+  private void PlayCurrentSong()
   {
     // Checks the index range before each access; a bad index from sync is logged and ignored.
     if (_currentSongIndex < 0 || _currentSongIndex >= _currentAudioClips.Length)
@@ -669,7 +668,7 @@ namespace sPEAKer.Scripts
       return;
     }
 
-    // Use AudioMaster's source directly - no cloning
+    // Plays on AudioMaster's shared source.
     AudioMaster.MixtapeAudioSource.clip = clipToPlay;
     AudioMaster.MixtapeAudioSource.Play();
     
@@ -705,7 +704,7 @@ namespace sPEAKer.Scripts
     if (AudioMaster.SongHashToIndex.TryGetValue(songHash, out int songIndex))
     {
       _currentSongIndex = songIndex;
-      PlayCurrentSound();
+      PlayCurrentSong();
     }
     else
     {
@@ -758,7 +757,7 @@ namespace sPEAKer.Scripts
       // If clip is null (might happen on sync), try to play the current song first
       if (AudioMaster.MixtapeAudioSource.clip == null)
       {
-        PlayCurrentSound();
+        PlayCurrentSong();
       }
       
       AudioMaster.MixtapeAudioSource.time = resumeTime;

@@ -252,8 +252,8 @@ Use Ctrl, Shift and Alt combined with your Secondary (right click) for extended 
         textElement.enableWordWrapping = true;
         textElement.richText = true;
 
-        var closeButton = CreateButton("HelpCloseButton", footer, "Close");
-        closeButton.onClick.AddListener(Close);
+        var helpCloseButton = CreateButton("HelpCloseButton", footer, "Close");
+        helpCloseButton.onClick.AddListener(Close);
     }
 
     private void CreateSettingsScreen(Transform parent)
@@ -265,8 +265,8 @@ Use Ctrl, Shift and Alt combined with your Secondary (right click) for extended 
         var settingsText = CreateText("SettingsText", content, "Hello Settings!", 24, TextAlignmentOptions.TopLeft);
         settingsText.enableWordWrapping = true;
 
-        var closeButton = CreateButton("SettingsCloseButton", footer, "Close");
-        closeButton.onClick.AddListener(Close);
+        var settingsCloseButton = CreateButton("SettingsCloseButton", footer, "Close");
+        settingsCloseButton.onClick.AddListener(Close);
     }
 
     public void RequestManualResync()
@@ -456,11 +456,11 @@ Use Ctrl, Shift and Alt combined with your Secondary (right click) for extended 
         // below, it never takes pointer events away from the button.
         _resetProgressGO.transform.SetAsFirstSibling();
 
-        var radialRect = _resetProgressGO.AddComponent<RectTransform>();
-        radialRect.anchorMin = Vector2.zero;
-        radialRect.anchorMax = Vector2.one;
-        radialRect.offsetMin = Vector2.zero;
-        radialRect.offsetMax = Vector2.zero;
+        var progressRect = _resetProgressGO.AddComponent<RectTransform>();
+        progressRect.anchorMin = Vector2.zero;
+        progressRect.anchorMax = Vector2.one;
+        progressRect.offsetMin = Vector2.zero;
+        progressRect.offsetMax = Vector2.zero;
 
         _resetProgressImage = _resetProgressGO.AddComponent<Image>();
         _resetProgressImage.sprite = _whitePixelSprite;
@@ -842,13 +842,13 @@ Use Ctrl, Shift and Alt combined with your Secondary (right click) for extended 
 
     private GameObject CreateSongItemUI(string songHash, string displayText, bool isCurrentlyPlaying)
     {
-        // QoL: Remove track numbers like "01_", "02_" etc from display text
+        // Remove track numbers like "01_", "02_" etc from display text
         displayText = Regex.Replace(displayText, @"\d{2}_", "");
 
         GameObject itemGO = new GameObject("SongQueueItem");
 
         // Add RectTransform first, then Image component to ensure proper raycast setup
-        var rectTransform = itemGO.AddComponent<RectTransform>();
+        itemGO.AddComponent<RectTransform>();
         var image = itemGO.AddComponent<Image>();
         image.color = isCurrentlyPlaying ? _playingItemColor : _normalItemColor;
 

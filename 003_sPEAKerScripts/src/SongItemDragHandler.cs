@@ -3,7 +3,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using System;
 using System.Collections;
-using Object_ = UnityEngine.Object;
 
 namespace sPEAKer.Scripts
 {
@@ -209,8 +208,7 @@ public class SongItemDragHandler : MonoBehaviour, IBeginDragHandler, IDragHandle
     {
         if (_ghostItem == null) return;
 
-        var dropIndex = CalculateDropIndex(eventData);
-        _ghostItem.transform.SetSiblingIndex(dropIndex);
+        _ghostItem.transform.SetSiblingIndex(CalculateDropIndex(eventData));
     }
 
     private int CalculateDropIndex(PointerEventData eventData)
@@ -256,7 +254,7 @@ public class SongItemDragHandler : MonoBehaviour, IBeginDragHandler, IDragHandle
     {
         if (_ghostItem != null)
         {
-            Object_.Destroy(_ghostItem);
+            Destroy(_ghostItem);
             _ghostItem = null;
         }
     }

@@ -29,7 +29,7 @@ namespace sPEAKer
 
     internal static ManualLogSource LogObj { get; private set; } = null;
 
-    internal bool Strange = true;
+    internal bool EasterEggEnabled = true;
 
     private static GameObject _prefab = null;
 
@@ -52,12 +52,12 @@ namespace sPEAKer
       // Configs are read before any logging, because Log drops every message until DebugMode has
       // been read from the config.
       SetUserConfigs();
-      LocalizationFix();
+      AddLocalizedStrings();
       ApplyPatches();
 
       Log("[Plugin] Plugin awakening...", "info");
 
-      var mod = PEAKLib.Core.ModDefinition.GetOrCreate(Info.Metadata);
+      PEAKLib.Core.ModDefinition.GetOrCreate(Info.Metadata);
       AudioMaster.EnsureInitialized();
       Netcode.EnsureInitialized();
       TheObserver.EnsureInitialized();
@@ -113,7 +113,7 @@ namespace sPEAKer
       Log("[Plugin] Plugin sPEAKer is loaded!", "info");
     }
 
-    private static void SetupMaterials(GameObject gameObject)
+    private static void SetupMaterials(GameObject prefab)
     {
       Shader characterShader = Shader.Find("W/Character");
       if (characterShader == null)
@@ -128,7 +128,7 @@ namespace sPEAKer
         return;
       }
 
-      var renderers = gameObject.GetComponentsInChildren<Renderer>();
+      var renderers = prefab.GetComponentsInChildren<Renderer>();
       foreach (var renderer in renderers)
       {
         var materials = renderer.materials;
@@ -207,8 +207,8 @@ namespace sPEAKer
     {
       // This throws when the assembly location has no directory. The default music folder is a
       // sibling of the plugin folder, reached through "..".
-      string dllLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? throw new InvalidOperationException();
-      DefaultMusicPath = Path.Combine(dllLocation, "..\\pritara-sPEAKer Music");
+      string pluginDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? throw new InvalidOperationException();
+      DefaultMusicPath = Path.Combine(pluginDirectory, "..\\pritara-sPEAKer Music");
 
       // Every config value is copied into a static once at Awake, so edits made while the game
       // runs are not picked up until restart.
@@ -335,14 +335,14 @@ namespace sPEAKer
                 // Drone and recall commands likewise need the speaker on the ground.
                 if (controller != null && controller.item.itemState == ItemState.Ground)
                 {
-                    bool modifierPressed = Input.GetKey(RecallCommandKey);
+                    bool recallModifierHeld = Input.GetKey(RecallCommandKey);
                     bool rightAlt = Input.GetKey(KeyCode.RightAlt);
                     bool rightShift = Input.GetKey(KeyCode.RightShift);
 
-                    // Strange is set to true at its declaration. That leaves this combination
-                    // reachable, and it is checked before the recall modifier, so it takes
-                    // priority.
-                    if (Strange && rightAlt && rightShift)
+                    // EasterEggEnabled is set to true at its declaration. That leaves this
+                    // combination reachable, and it is checked before the recall modifier, so it
+                    // takes priority.
+                    if (EasterEggEnabled && rightAlt && rightShift)
                     {
                         // Easter egg: RightAlt+RightShift+DroneToggle cycles drone behaviour
                         if (controller.droneBehaviour.IsFloating)
@@ -357,7 +357,7 @@ namespace sPEAKer
                             StartCoroutine(DelayedManualMode(controller));
                         }
                     }
-                    else if (modifierPressed)
+                    else if (recallModifierHeld)
                     {
                         controller.RecallToPlayer(Character.localCharacter);
                     }
@@ -487,7 +487,7 @@ namespace sPEAKer
       }
     }
 
-    private void LocalizationFix()
+    private void AddLocalizedStrings()
     {
       // Each list holds one string per game language, in the same order for every key. New keys
       // need all 13 entries in that order, while single-entry lists are used for text that stays
@@ -631,14 +631,14 @@ namespace sPEAKer
     {
       // This instance is owned by the local player, and it appears 3 units above the character's
       // centre.
-      var spawnnedSpeaker = PhotonNetwork.Instantiate(
+      var spawnedSpeaker = PhotonNetwork.Instantiate(
           "0_Items/" + _prefab.name,
           Character.localCharacter.Center + Vector3.up * 3.0f,
           Quaternion.identity);
 
       // We are doing this step because opening /reload from interface's console
       // does not actually despawn the item from player's hands...
-      spawnnedSpeaker.GetComponent<Item>().Interact(Character.localCharacter);
+      spawnedSpeaker.GetComponent<Item>().Interact(Character.localCharacter);
     }
 
     public static void Log(string message, string type = "info")

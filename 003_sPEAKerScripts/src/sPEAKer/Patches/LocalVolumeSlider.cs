@@ -78,16 +78,16 @@ public static class LocalVolumeSlider
             speakerSlider.crown.SetActive(true);
 
             // The crown is loaded and made once; later refreshes reuse its sprite.
-            Texture2D iconTexture = customCrownSprite != null ? customCrownSprite.texture : Plugin.Bundle.LoadAsset<Texture2D>("secondCrown");
+            Texture2D crownTexture = customCrownSprite != null ? customCrownSprite.texture : Plugin.Bundle.LoadAsset<Texture2D>("secondCrown");
 
-            if (iconTexture == null)
+            if (crownTexture == null)
             {
                 Plugin.Log("[LocalVolumeSlider] Failed to load secondCrown texture from bundle", "error");
             }
             else
             {
                 // Assumes a 128x128 texture; the pivot is given in pixels, so 64,64 is its centre.
-                if (customCrownSprite == null) customCrownSprite = Sprite.Create(iconTexture,
+                if (customCrownSprite == null) customCrownSprite = Sprite.Create(crownTexture,
                     new Rect(0, 0, 128, 128),
                     new Vector2(64, 64),
                     12.5f);
