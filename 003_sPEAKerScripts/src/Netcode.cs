@@ -289,9 +289,7 @@ namespace sPEAKer.Scripts
             Plugin.Log($"[Netcode] Player {newPlayer.NickName} entered room. Checking if sync is needed.", "info");
 
             // Check if an sPEAKer instance already exists in the scene.
-            bool instanceExists = TheObserver.Instance.DoessPEAKerExist();
-
-            if (instanceExists)
+            if (TheObserver.Instance.DoessPEAKerExist())
             {
                 Plugin.Log($"[Netcode] sPEAKer instance exists. Initiating sync with {newPlayer.NickName}.", "info");
                 NetworkSyncData data = PrepareCurrentSyncData();
@@ -837,8 +835,8 @@ namespace sPEAKer.Scripts
                 var droneBeh = ctrl.GetComponent<DroneBehaviour>();
                 if (droneBeh != null)
                 {
-                    bool isLocalHost = Character.localCharacter != null && Character.localCharacter.photonView.ViewID == driverViewID;
-                    droneBeh.NetworkSwitchBehaviour(modeInt, isLocalHost);
+                    bool isLocalDriver = Character.localCharacter != null && Character.localCharacter.photonView.ViewID == driverViewID;
+                    droneBeh.NetworkSwitchBehaviour(modeInt, isLocalDriver);
                 }
             }
         }
@@ -1024,8 +1022,7 @@ namespace sPEAKer.Scripts
         {
             if (PhotonNetwork.IsConnectedAndReady)
             {
-                int mySessionID = PhotonNetwork.LocalPlayer.ActorNumber;
-                _photonView.RPC("RPC_YouTubeClientReady", RpcTarget.All, mySessionID);
+                _photonView.RPC("RPC_YouTubeClientReady", RpcTarget.All, PhotonNetwork.LocalPlayer.ActorNumber);
             }
         }
 
@@ -1190,11 +1187,11 @@ namespace sPEAKer.Scripts
         }
 
         [PunRPC]
-        private void RPC_YouTubeClientReady(int clientViewID)
+        private void RPC_YouTubeClientReady(int clientActorNumber)
         {
             if (PhotonNetwork.IsMasterClient && ytModuleCompatibility.enabled)
             {
-                ytModuleCompatibility.HandleClientReady(clientViewID);
+                ytModuleCompatibility.HandleClientReady(clientActorNumber);
             }
         }
 

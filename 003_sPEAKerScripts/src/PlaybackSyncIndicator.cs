@@ -79,7 +79,7 @@ namespace sPEAKer.Scripts
             GameObject bgObj = new GameObject("Background");
             bgObj.transform.SetParent(indicatorPanel.transform, false);
             Image bgImage = bgObj.AddComponent<Image>();
-            bgImage.sprite = CreateCircleSprite();
+            bgImage.sprite = GetOrCreateCircleSprite();
             bgImage.color = new Color(0.2f, 0.2f, 0.2f, 0.8f);
             RectTransform bgRect = bgObj.GetComponent<RectTransform>();
             bgRect.anchorMin = Vector2.zero;
@@ -90,7 +90,7 @@ namespace sPEAKer.Scripts
             GameObject fillObj = new GameObject("Fill");
             fillObj.transform.SetParent(indicatorPanel.transform, false);
             fillImage = fillObj.AddComponent<Image>();
-            fillImage.sprite = CreateCircleSprite();
+            fillImage.sprite = GetOrCreateCircleSprite();
             fillImage.color = new Color(1f, 1f, 1f, 0.3f);
             fillImage.type = Image.Type.Filled;
             fillImage.fillMethod = Image.FillMethod.Radial360;
@@ -223,7 +223,7 @@ namespace sPEAKer.Scripts
         /// The first call builds a 100x100 texture with a white disc of radius 50 on a clear
         /// background; every rebuild of the UI shares its sprite.
         /// </summary>
-        private Sprite CreateCircleSprite()
+        private Sprite GetOrCreateCircleSprite()
         {
             if (circleSprite != null) return circleSprite;
             Texture2D texture = new Texture2D(100, 100);

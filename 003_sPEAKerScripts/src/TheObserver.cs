@@ -366,8 +366,7 @@ namespace sPEAKer.Scripts
             if (_sPEAKerItemID == 0) return null;
             try
             {
-                List<Character> allCharacters = Character.AllCharacters;
-                foreach (Character character in allCharacters)
+                foreach (Character character in Character.AllCharacters)
                 {
                     if (character != null && character.player.HasInAnySlot(_sPEAKerItemID))
                     {

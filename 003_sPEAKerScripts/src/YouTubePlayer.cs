@@ -86,7 +86,7 @@ namespace sPEAKer.Scripts {
     private int playlistIndex = 0;
     
     // Multiplayer synchronization state
-    private HashSet<int> readyClientViewIDs = new HashSet<int>();
+    private HashSet<int> readyClientActorNumbers = new HashSet<int>();
     private bool waitingForSyncResponse = false;
     
     private void Awake() {
@@ -104,9 +104,7 @@ namespace sPEAKer.Scripts {
       // Clean up old client folders from previous sessions
       CleanupOldClientFolders();
 
-      // No per-client folder - use OS temp directory directly
-
-      // Initialize temp directory - use simple "Cache" folder
+      // Initialize temp directory
       tempAudioDir = Path.Combine(Path.GetTempPath(), "sPEAKerYT", "Cache");
       Directory.CreateDirectory(tempAudioDir);
       
@@ -361,10 +359,10 @@ namespace sPEAKer.Scripts {
         
         errorWrapper = new { errorOccurred = false, errorMessage = "" };
         yield return ytModuleCompatibility.DownloadAudioOnlyWrapper(ytAPI, track.url, basePath, metadataPath, MaxAudioSizeMb,
-          new Action<string>(error => {
+          error => {
             errorWrapper = new { errorOccurred = true, errorMessage = error ?? "Unknown error" };
             Plugin.Log($"[YouTubePlayer] CLIENT: Error callback triggered: {errorWrapper.errorMessage}", "error");
-          }));
+          });
         
         // The hash is released whether the download failed or not, so any waiters wake up.
         activeDownloads.Remove(hash);
@@ -491,7 +489,7 @@ namespace sPEAKer.Scripts {
       Plugin.Log($"[YouTubePlayer] CLIENT: Loop state set to {state}");
     }
 
-    private void Client_UpdateQueueDisplay(ytTrack[] queue) {
+    private void Client_ReplaceQueue(ytTrack[] queue) {
       songQueue.Clear();
       foreach (var track in queue) {
         songQueue.Enqueue(track);
@@ -637,7 +635,7 @@ namespace sPEAKer.Scripts {
     public void Master_SkipToNext() {
       if (!PhotonNetwork.IsMasterClient) return;
 
-      // 1. Check if we are currently navigating history
+      // Check if we are currently navigating history
       if (currentHistoryIndex >= 0 && currentHistoryIndex < playbackHistory.Count - 1) {
         currentHistoryIndex++;
         var historyTrack = playbackHistory[currentHistoryIndex];
@@ -705,7 +703,7 @@ namespace sPEAKer.Scripts {
       
       var queueArray = songQueue.ToArray();
       // This is the same 5-track window as the client preload.
-      int preloadCount = Mathf.Min(5, queueArray.Length); // Preload more songs
+      int preloadCount = Mathf.Min(5, queueArray.Length);
       
       if (preloadCount == 0) yield break;
       
@@ -838,7 +836,7 @@ namespace sPEAKer.Scripts {
       Client_StopSong();
     }
 
-    public void HandleNetworkYouTubeSync(string trackHash, bool isPlaying, float serverTime) {
+    public void HandleNetworkYouTubeSync(string trackHash, bool isPlaying, float currentTime) {
       // Check if this is the track we currently have
       if (currentTrack == null || currentTrack.hash != trackHash) {
         Plugin.Log($"[YouTubePlayer] Sync received for an unknown track: {trackHash}", "warning");
@@ -851,7 +849,7 @@ namespace sPEAKer.Scripts {
         return;
       }
 
-      Client_SyncPlayback(serverTime, isPlaying);
+      Client_SyncPlayback(currentTime, isPlaying);
     }
 
     public void HandleNetworkYouTubeLoopStateChange(int loopState) {
@@ -861,24 +859,24 @@ namespace sPEAKer.Scripts {
 
     public void HandleNetworkYouTubeQueueSync(ytTrack[] tracks) {
       Plugin.Log($"[YouTubePlayer] Received queue sync with {tracks.Length} tracks");
-      Client_UpdateQueueDisplay(tracks);
+      Client_ReplaceQueue(tracks);
     }
     
-    public void HandleClientReady(int viewID) {
+    public void HandleClientReady(int actorNumber) {
       // Only master processes ready confirmations
       if (!PhotonNetwork.IsMasterClient) return;
       
-      readyClientViewIDs.Add(viewID);
+      readyClientActorNumbers.Add(actorNumber);
       // Ready confirmations are counted against the room's player count. A repeated id is counted
       // once because of the set.
-      Plugin.Log($"[YouTubePlayer] MASTER: Client {viewID} ready ({readyClientViewIDs.Count}/{PhotonNetwork.PlayerList.Length})");
+      Plugin.Log($"[YouTubePlayer] MASTER: Client {actorNumber} ready ({readyClientActorNumbers.Count}/{PhotonNetwork.PlayerList.Length})");
       
       // Update sync indicator
       if (ShouldShowIndicator()) {
         PlaybackSyncIndicator.Instance.UpdateSyncState(
-          readyClientViewIDs.Count, 
+          readyClientActorNumbers.Count, 
           PhotonNetwork.PlayerList.Length, 
-          readyClientViewIDs.Count >= PhotonNetwork.PlayerList.Length
+          readyClientActorNumbers.Count >= PhotonNetwork.PlayerList.Length
         );
       }
     }
@@ -917,7 +915,7 @@ namespace sPEAKer.Scripts {
       }
     }
     
-    public void Master_HandleSyncRequest(int requestingClientViewID) {
+    public void Master_HandleSyncRequest(int requestingActorNumber) {
       if (!PhotonNetwork.IsMasterClient) return;
       
       if (currentTrack == null) {
@@ -925,16 +923,16 @@ namespace sPEAKer.Scripts {
         return;
       }
       
-      Plugin.Log($"[YouTubePlayer] MASTER: Sending current track to client {requestingClientViewID}");
+      Plugin.Log($"[YouTubePlayer] MASTER: Sending current track to client {requestingActorNumber}");
       
       // Send current track info to the requesting client
-       var targetPlayer = PhotonNetwork.CurrentRoom.GetPlayer(requestingClientViewID);
+       var targetPlayer = PhotonNetwork.CurrentRoom.GetPlayer(requestingActorNumber);
        if (targetPlayer != null) {
          Netcode.Instance.BroadcastYouTubePlay(currentTrack, targetPlayer);
 
          // Send queue only if the client needs to know where it is
          if (songQueue.Count > 0) {
-           Plugin.Log($"[YouTubePlayer] MASTER: Sending Queue {requestingClientViewID}");
+           Plugin.Log($"[YouTubePlayer] MASTER: Sending Queue {requestingActorNumber}");
 
            Netcode.Instance.SendYouTubeQueueSync(songQueue.ToArray(), targetPlayer);
          }
@@ -956,11 +954,11 @@ namespace sPEAKer.Scripts {
         ytAPI, 
         videoUrl, 
         MaxQueueSize,
-        new Action<List<string>>(urls => relatedUrls = urls),
-        new Action<string>(error => {
+        urls => relatedUrls = urls,
+        error => {
           Plugin.Log($"[YouTubePlayer] Failed to get related videos: {error}", "warning");
           hasError = true;
-        })
+        }
       );
 
       if (!hasError && relatedUrls != null && relatedUrls.Count > 0) {
@@ -994,11 +992,11 @@ namespace sPEAKer.Scripts {
       bool hasError = false;
       
       yield return ytModuleCompatibility.GetPlaylistInfoWrapper(ytAPI, playlistUrl,
-        new Action<object>(info => playlistInfo = info),
-        new Action<string>(error => {
+        info => playlistInfo = info,
+        error => {
           Plugin.Log($"[YouTubePlayer] Failed to get playlist info: {error}", "warning");
           hasError = true;
-        }));
+        });
       
       if (hasError || playlistInfo == null) {
         Plugin.Log("[YouTubePlayer] No playlist info found", "warning");
@@ -1130,7 +1128,7 @@ namespace sPEAKer.Scripts {
     }
     
     public void ResetReadyState() {
-      readyClientViewIDs.Clear();
+      readyClientActorNumbers.Clear();
       // Update indicator with cleared state
       if (ShouldShowIndicator()) {
         PlaybackSyncIndicator.Instance.UpdateSyncState(0, PhotonNetwork.PlayerList.Length, false);
@@ -1142,12 +1140,12 @@ namespace sPEAKer.Scripts {
         var dirInfo = new DirectoryInfo(tempAudioDir);
         // The pattern matches both the .ogg and the .json files. The 30 most recently accessed are
         // kept across both kinds, which is roughly 15 cached tracks.
-        var oggFiles = dirInfo.GetFiles("speaker_yt_*")
+        var staleFiles = dirInfo.GetFiles("speaker_yt_*")
           .OrderByDescending(f => f.LastAccessTime)
           .Skip(MaxTempFiles)
           .ToArray();
 
-        foreach (var file in oggFiles) {
+        foreach (var file in staleFiles) {
           // A file that is locked or already gone is skipped, so cleanup never blocks startup.
           try { file.Delete(); } catch { }
         }
@@ -1160,8 +1158,7 @@ namespace sPEAKer.Scripts {
     private ytTrack CreateTrack(string url) {
       // Queued tracks are tagged with the local player's nickname, which is the master's on the
       // master.
-      string user = PhotonNetwork.LocalPlayer.NickName;
-      return new ytTrack(url, user);
+      return new ytTrack(url, PhotonNetwork.LocalPlayer.NickName);
     }
 
     private void CleanupOldClientFolders() {

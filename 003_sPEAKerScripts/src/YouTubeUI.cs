@@ -19,7 +19,7 @@ namespace sPEAKer.Scripts
         /// </summary>
         private readonly string[] _validDomains = { "youtube.com", "www.youtube.com", "youtu.be", "www.youtu.be", "music.youtube.com" };
 
-        // UI Constants - Made smaller and more compact
+        // UI Constants
         private const float PanelWidth = 300f;
         private const float PanelHeight = 20f;
         private const float InputFontSize = 12f;
@@ -213,7 +213,7 @@ namespace sPEAKer.Scripts
             var inputRect = inputGO.GetComponent<RectTransform>();
             inputRect.anchorMin = new Vector2(0f, 1f);
             inputRect.anchorMax = new Vector2(1f, 1f);
-            inputRect.pivot = new Vector2(0.5f, 0.5f); // Fixed pivot
+            inputRect.pivot = new Vector2(0.5f, 0.5f);
             inputRect.anchoredPosition = Vector2.zero; // Center
         }
 
@@ -340,7 +340,7 @@ namespace sPEAKer.Scripts
 
         private void OnURLChanged(string url)
         {
-            // Don't add spaces - YouTube URLs never contain spaces
+            // YouTube URLs never contain spaces
             _currentInput = url.Trim();
             
             if (string.IsNullOrWhiteSpace(_currentInput))
@@ -421,8 +421,7 @@ namespace sPEAKer.Scripts
                 elapsed += Time.deltaTime;
                 // For example, with a 0.1 s frame, alpha after the first frame is 0.1 / 0.3 ≈
                 // 0.33.
-                float alpha = Mathf.Lerp(0f, 1f, elapsed / FadeInDuration);
-                _canvasGroup.alpha = alpha;
+                _canvasGroup.alpha = Mathf.Lerp(0f, 1f, elapsed / FadeInDuration);
                 yield return null;
             }
             // This pins alpha to exactly 1 once the loop ends, even when the last step overshot
@@ -440,8 +439,7 @@ namespace sPEAKer.Scripts
             while (elapsed < FadeOutDuration)
             {
                 elapsed += Time.deltaTime;
-                float alpha = Mathf.Lerp(1f, 0f, elapsed / FadeOutDuration);
-                _canvasGroup.alpha = alpha;
+                _canvasGroup.alpha = Mathf.Lerp(1f, 0f, elapsed / FadeOutDuration);
                 yield return null;
             }
             _canvasGroup.alpha = 0f;

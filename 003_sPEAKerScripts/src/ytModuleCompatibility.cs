@@ -120,7 +120,7 @@ namespace sPEAKer.Scripts
 
         public static void ApplySyncTime(float hostTime, bool isPlaying) => YouTubePlayer.Instance.ApplySyncTime(hostTime, isPlaying);
 
-        public static void HandleClientReady(int clientViewID) => YouTubePlayer.Instance.HandleClientReady(clientViewID);
+        public static void HandleClientReady(int clientActorNumber) => YouTubePlayer.Instance.HandleClientReady(clientActorNumber);
 
         public static void HandleNetworkEnterYouTubeMode() => YouTubePlayer.Instance.HandleNetworkEnterYouTubeMode();
 
